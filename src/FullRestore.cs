@@ -29,7 +29,7 @@ public class FullRestore
         {
             if (!File.Exists(Path.Combine(this._RestoreRootPath, d.name)))
             {
-                result = (int)ErrorCodes.RestoreMissingDiskFile;
+                result = (int)ErrorCodes.NODISKFILE;
                 break;
             }
         }
@@ -58,12 +58,12 @@ public class FullRestore
 
             this._RestoreVMConfiFilePath = Path.Combine(this._RestoreRootPath, GlobalConstants.VirtaulMachineConfigFileName);
 
-            PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)Step.readVMConfig);
+            PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)InfoStatusCodes.CHECKVMFILE);
 
             int? checkDiskResult = CheckDisks();
             if (checkDiskResult == null)
             {
-                PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)Step.readVMDisks);
+                PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)InfoStatusCodes.CHECKVMDISKS);
                 // This abort check uses the backup operation code, while the checks inside the
                 // loop use the restore code.
                 responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
@@ -137,8 +137,8 @@ public class FullRestore
                                         hAPIMessage = hAPIMessage + lConfig;
                                         if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMAddDiskError);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMAddDiskError).ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.ADDINGDISK);
+                                            GlobalFuntions.WriteError(((int)ErrorCodes.ADDINGDISK).ToString(), "Error adding disk to vm:" + hResponseJSON);
                                             break;
                                         }
                                     }
@@ -146,8 +146,8 @@ public class FullRestore
                                     {
                                         // A null volume reply falls through to the else branch
                                         // further down, which logs and sets the same error again.
-                                        GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMUploadDiskFileError).ToString(), "Error Creating volume disk [LVM]");
-                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMUploadDiskFileError);
+                                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error Creating volume disk [LVM]");
+                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
                                     }
                                 }
                                 else
@@ -164,7 +164,7 @@ public class FullRestore
                                 if (hAPIMessage != null)
                                 {
                                     GlobalFuntions.WriteLog("Starting uploading disk " + d.info + " to " + lRestoreDiskPath);
-                                    PipeManager.SendOperationStatus(Operation.REVM, this._Node, newVMId.ToString(), lRestoreDiskPath, status: (int)Step.diskUploading);
+                                    PipeManager.SendOperationStatus(Operation.REVM, this._Node, newVMId.ToString(), lRestoreDiskPath, status: (int)InfoStatusCodes.STARTUPDISK);
                                     if (!this._sshClient.UploadFile(this._Node, newVMId, lSourcefile, lRestoreDiskPath, lRestoreStorage, ref lfileBytes, ref lUploadTime))
                                     {
                                         // A failed upload is reported as an abort when the user
@@ -172,8 +172,8 @@ public class FullRestore
                                         responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
                                         if (responseJSON == null)
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMUploadDiskFileError);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMUploadDiskFileError).ToString(), "Error during uploading disk");
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
+                                            GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error during uploading disk");
                                         }
 
                                     }
@@ -186,8 +186,8 @@ public class FullRestore
                                             // It runs only when the upload left no reply set.
                                             if (!this._sshClient.WriteRAWToLVM(this._Node, newVMId, lRestoreDiskPath, d.NewDiskName, lfileBytes, "pve"))
                                             {
-                                                responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMUploadDiskFileError);
-                                                GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMUploadDiskFileError).ToString(), "Error during dd disk");
+                                                responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
+                                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error during dd disk");
                                             }
                                         }
                                     }
@@ -210,8 +210,8 @@ public class FullRestore
                                         GlobalFuntions.WriteLog("Adding disk " + hAPIMessage + " to " + newVMId.ToString() + " VM");
                                         if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMAddDiskError);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMAddDiskError).ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.ADDINGDISK);
+                                            GlobalFuntions.WriteError(((int)ErrorCodes.ADDINGDISK).ToString(), "Error adding disk to vm:" + hResponseJSON);
                                             break;
                                         }
                                     }
@@ -221,8 +221,8 @@ public class FullRestore
                                 }
                                 else
                                 {
-                                    GlobalFuntions.WriteError(((int)ErrorCodes.RestoreVMUploadDiskFileError).ToString(), "Error Creating volume disk [LVM]");
-                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreVMUploadDiskFileError);
+                                    GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error Creating volume disk [LVM]");
+                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
                                 }
                             }
                             // The first error stops the loop. The new machine and any disks
@@ -243,8 +243,8 @@ public class FullRestore
                     }
                     else
                     {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.RestoreNoVM);
-                        GlobalFuntions.WriteError(((int)ErrorCodes.RestoreNoVM).ToString(), "Error during creation of vritual machine");
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.CREATEVM);
+                        GlobalFuntions.WriteError(((int)ErrorCodes.CREATEVM).ToString(), "Error during creation of vritual machine");
                     }
                 }
             }
@@ -257,8 +257,8 @@ public class FullRestore
         }
         else
         {
-            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.VmMissingDiskForRestore);
-            GlobalFuntions.WriteError(((int)ErrorCodes.VmMissingDiskForRestore).ToString(), "Virtual Machine not have disk to restore");
+            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.NODISKS);
+            GlobalFuntions.WriteError(((int)ErrorCodes.NODISKS).ToString(), "Virtual Machine not have disk to restore");
         }
         return responseJSON;
     }

@@ -125,17 +125,17 @@ namespace RalraVel
         /// The string value, not the field name, is what goes out as "op". Some differ from their
         /// field name, for example STDWDS sends "DWDS" and GetLSVMDisk sends "GVLSMDisk".
         /// </summary>
-        public static string DoLogin = "DoLogin";
-        public static string DoClose = "DoClose";
-        public static string Abort = "Abort";
+        public const string DoLogin = "DoLogin";
+        public const string DoClose = "DoClose";
+        public const string Abort = "Abort";
 
         public static string GETHostTree = "GHostTree"; //Restituisce i nodi del Proxmox
-        public static string GETVerHost = "GVerHost"; //Restituisce la versione di Proxmox
-        public static string GETLSNode = "GLSNode"; //Restituisce il contenuto del nodo
-        public static string GETLSVM = "GLSVM"; //Restituisce la lista delle macchine virtuali
-        public static string GETLSVMDET = "GLSVMDET"; //Restituisce il dettaglio delle macchine virtuali
-        public static string GetVMConf = "GVMConf"; //Restituisce la configurazione della macchina virtuale
-        public static string GetVMDiskInfo = "GVMDiskInfo"; //Restituisce le informazioni di uno specifico disco
+        public const string GETVerHost = "GVerHost"; //Restituisce la versione di Proxmox
+        public const string GETLSNode = "GLSNode"; //Restituisce il contenuto del nodo
+        public const string GETLSVM = "GLSVM"; //Restituisce la lista delle macchine virtuali
+        public const string GETLSVMDET = "GLSVMDET"; //Restituisce il dettaglio delle macchine virtuali
+        public const string GetVMConf = "GVMConf"; //Restituisce la configurazione della macchina virtuale
+        public const string GetVMDiskInfo = "GVMDiskInfo"; //Restituisce le informazioni di uno specifico disco
         public static string GetLSVMDisk = "GVLSMDisk"; //Restituisce i dati del disco della macchina virtuale
         public static string GetLSVMSnsh = "GLSVMSnsh"; //Restituisce la lista delle snapshot della macchina virtuale
 
@@ -144,10 +144,10 @@ namespace RalraVel
         /// Codes for backup and restore steps; each is matched as exact text, so renaming a value
         /// changes the protocol.
         /// </summary>
-        public static string BKVM = "BKVM"; //inizio del backup
+        public const string BKVM = "BKVM"; //inizio del backup
         public static string CRSNAP = "CRSNAP"; //Creo la snapshot
         public static string RESNAP = "RESNAP";//Ripristino la snapshot
-        public static string REVM = "REVM"; //Ripristino la macchina virtuale
+        public const string REVM = "REVM"; //Ripristino la macchina virtuale
 
         public static string CREATESNAP = "CREATESNAP"; //Creo una snapshot della macchina virtuale
         public static string REMOVESNAP = "REMOVESNAP"; //Elimino una snapshot della macchina virtuale
@@ -170,8 +170,8 @@ namespace RalraVel
         public static string DOWNOK = "DOWNOK";  //comando per anunciare che il download è completo
         public static string UPLOADOK = "UPLOADOK"; //comando per annunciare che il upload è completo
         public static string INFOSTATUS = "INFOSTATUS";
-        public static string GetLSNOST = "GLSNOST";
-        public static string GetVM = "GVM"; //Restituisce la configurazione della virtual machine
+        public const string GetLSNOST = "GLSNOST";
+        public const string GetVM = "GVM"; //Restituisce la configurazione della virtual machine
     }
     public class OSType
     {

@@ -126,7 +126,7 @@ namespace RalraVel
             
             if (json.HasXPath("$.Network"))
             {
-                if (json.TryXPath("$.ImperNetworksonation.username"))
+                if (json.TryXPath("$.Network.username"))
                 {
                     NetWorkUsername = json.XText;
                 }
@@ -193,9 +193,7 @@ namespace RalraVel
                         jsonData.EndObject();
                         jsonData.EndObject();
 
-                        // The request json is flushed here, while the reply comes from
-                        // jsonData.OutputData.
-                        json.Flush();
+                        jsonData.Flush();
                         dataForPlatform = jsonData.OutputData;
                     }
 
@@ -203,22 +201,22 @@ namespace RalraVel
                 }
                 else if (error != null)
                 {
-                    GlobalFuntions.WriteError(ErrorCode.LOGINFAILED.ToString(), error);
+                    GlobalFuntions.WriteError(ErrorCodes.LOGINERR.ToString(), error);
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCode.LOGINFAILED, errorCode);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.LOGINERR, errorCode);
                 }
                 else
                 {
-                    GlobalFuntions.WriteError(ErrorCode.LOGINFAILED.ToString(), "Failed to login");
+                    GlobalFuntions.WriteError(ErrorCodes.LOGINERR.ToString(), "Failed to login");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCode.LOGINFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.LOGINERR, null);
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.LOGINCREDENTIALMISSING.ToString(), "Missing login credential(s)");
+                GlobalFuntions.WriteError(ErrorCodes.NOLOGINPAR.ToString(), "Missing login credential(s)");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCode.LOGINCREDENTIALMISSING, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.NOLOGINPAR, null);
             }
 
             return returnStr;
@@ -247,16 +245,16 @@ namespace RalraVel
                 }
                 else
                 {
-                    GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Failed to fetch server version");
+                    GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch server version");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCode.GETDATAFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.NOTLOGGED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCode.NOTLOGGED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -288,16 +286,16 @@ namespace RalraVel
                 }
                 else
                 {
-                    GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Failed to fetch node list");
+                    GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch node list");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCode.GETDATAFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.NOTLOGGED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCode.NOTLOGGED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -346,11 +344,10 @@ namespace RalraVel
                         {
                             if(jsonVM.XElementType == JSONXElementTypes.xetArray)
                             {
-                                // XChildren is read on every pass while the cursor moves to per-VM
-                                // paths inside the loop. The count is the one for whichever
-                                // element is current at each check, not necessarily the data
-                                // array.
-                                for (int i=0; i< jsonVM.XChildren.Count; i++)
+                                // The count is taken once, while the cursor is on the data array,
+                                // because the loop moves it to per-VM paths.
+                                int vmCount = jsonVM.XChildren.Count;
+                                for (int i=0; i< vmCount; i++)
                                 {
                                     returnStr = GlobalFuntions.ControlIfAbortedByUser(Operation.GETLSVMDET);
                                     if(returnStr != null)
@@ -727,24 +724,24 @@ namespace RalraVel
                     }
                     else
                     {
-                        GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Failed to fetch VM list for node " + nodename);
+                        GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch VM list for node " + nodename);
 
-                        returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCode.GETDATAFAILED, null);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.OPFAILED, null);
                     }
                 }
                 else
                 {
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCode.GETDATAFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.OPFAILED, null);
 
-                    GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Missing parameters");
+                    GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing parameters");
 
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.NOTLOGGED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCode.NOTLOGGED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -844,17 +841,17 @@ namespace RalraVel
                     }
                     else
                     {
-                        GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Missing backup parameters");
+                        GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing backup parameters");
 
-                        returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCode.GETDATAFAILED, null);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.OPFAILED, null);
                     }
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.NOTLOGGED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVM, (int)ErrorCode.NOTLOGGED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVM, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -895,8 +892,8 @@ namespace RalraVel
                 }
                 else
                 {
-                    GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Missing parameters");
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCode.GETDATAFAILED, null);
+                    GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing parameters");
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.OPFAILED, null);
                 }
             }
 
@@ -976,15 +973,15 @@ namespace RalraVel
                 }
                 else
                 {
-                    GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Missing restore parameters");
-                    result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCode.GETDATAFAILED, null);
+                    GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing restore parameters");
+                    result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCode.GETDATAFAILED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Not logined to server");
 
-                result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCode.GETDATAFAILED, null);
+                result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.OPFAILED, null);
             }
 
             return result;
@@ -1348,10 +1345,10 @@ namespace RalraVel
 
                 if (op == null)
                 {
-                    GlobalFuntions.WriteError(ErrorCode.NOOP.ToString(), "No operation set");
+                    GlobalFuntions.WriteError(ErrorCodes.NOOP.ToString(), "No operation set");
                     // An empty operation name is used for the error because there is no op to
                     // report.
-                    retStr = JSONManager.PrepareErrorToSend("", (int)ErrorCode.NOOP, null);
+                    retStr = JSONManager.PrepareErrorToSend("", (int)ErrorCodes.NOOP, null);
                 }
                 else
                 {
@@ -1363,9 +1360,9 @@ namespace RalraVel
                     // including DoClose and Abort.
                     if (op != Operation.DoLogin && !isLogged)
                     {
-                        GlobalFuntions.WriteError(ErrorCode.NOTLOGGED.ToString(), "Not logined to host");
+                        GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to host");
 
-                        retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCode.NOTLOGGED, null);
+                        retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCodes.NOTLOGINED, null);
                     }
                     else
                     {
@@ -1430,15 +1427,15 @@ namespace RalraVel
                                     break;
 
                                 default:
-                                    GlobalFuntions.WriteError(ErrorCode.UNKNOWNOP.ToString(), "Unknow oepration");
-                                    retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCode.UNKNOWNOP, null);
+                                    GlobalFuntions.WriteError(ErrorCodes.UNKNOWOPERATION.ToString(), "Unknow oepration");
+                                    retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCodes.UNKNOWOPERATION, null);
                                     break;
                             }
 
                             // An operation that logged no explicit result is marked successful,
                             // even when it returned an error reply built without going through the
                             // log.
-                            if (GlobalFuntions.GetLogResult == LogResult.NOTRUN)
+                            if (GlobalFuntions.GetLogResult == Log.ProgramResult.Running)
                             {
                                 GlobalFuntions.SetlogSuccess();
                             }

@@ -137,7 +137,7 @@ namespace RalraVel
             }
         }
 
-        internal static bool SendOperationStatus(string operation, string? node, string? virtualmachine, string? disc, int status, double? progress = null, long? ByteSended = null, long? ByteToSend = null)
+        internal static bool SendOperationStatus(string operation, string? node = null, string? virtualmachine = null, string? disc = null, int status = 0, double? progress = null, long? ByteSended = null, long? ByteToSend = null)
         {
             bool bSend = false;
             string? sStatus = null;

@@ -64,8 +64,8 @@ namespace RalraVel
             string? sResult = null;
             if (_Node == null || _VmRestoreName == null || _RestoreType == null || _RestoreRootPath == null)
             {
-                GlobalFuntions.WriteError(((int)ErrCodes.MissingParameter).ToString(), "Missing restore parameters");
-                sResult = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrCodes.MissingParameter);
+                GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Missing restore parameters");
+                sResult = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.PARAMNOTCORRECT);
             }else
             {
                 //Controllo integrità

@@ -16,7 +16,7 @@ namespace RalraVel
         /// The port argument is text; null, unparsable, zero or negative values leave the port at
         /// 22, so "2222" gives 2222 while "0" or "abc" give 22.
         /// </summary>
-        public SSHClient(string host, string username, string password, string port)
+        public SSHClient(string host, string username, string password, string? port = null)
         {
             this.host = host;
             this.username = username;
@@ -72,9 +72,7 @@ namespace RalraVel
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             GlobalFuntions.WriteLog($"Start to download<SCP> disk {disk.path} to {localPath}");
-            // This client and the SFTP client below use the default SSH port, not the port given
-            // to the constructor.
-            using (var scp = new ScpClient(host, username, password))
+            using (var scp = new ScpClient(host, port, username, password))
             {
                 scp.Connect();
                 if (!scp.IsConnected)
@@ -95,7 +93,7 @@ namespace RalraVel
                         // The SCP stream reports no total, so the file size is read through a
                         // separate SFTP session first; ProgressStream needs it to compute
                         // percentages.
-                        using (var sftp = new SftpClient(host, username, password))
+                        using (var sftp = new SftpClient(host, port, username, password))
                         {
                             sftp.Connect();
                             var attributes = sftp.GetAttributes(disk.path);
@@ -212,7 +210,7 @@ namespace RalraVel
                     {
                         if (aborted == null)
                         {
-                            GlobalFuntions.WriteError(((int)ExitCode.CONNECTIONERROR).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                            GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                         }
                         isDownloaded = false;
                     }
@@ -221,7 +219,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.CONNECTIONERROR).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                 isDownloaded = false;
             }
             return isDownloaded;
@@ -312,7 +310,7 @@ namespace RalraVel
                         {
                             if (aborted == null)
                             {
-                                GlobalFuntions.WriteError(((int)ExitCode.CONNECTIONERROR).ToString(), $"(download disk) Error during the downwloading disk {disk.info} EX {ex.Message}");
+                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) Error during the downwloading disk {disk.info} EX {ex.Message}");
                             }
                         }
                         ssh.Disconnect();
@@ -323,7 +321,7 @@ namespace RalraVel
 
                     if (aborted == null)
                     {
-                        GlobalFuntions.WriteError(((int)ExitCode.CONNECTIONERROR).ToString(), $"(download disk) Error during the SSH connection EX {ex.Message}");
+                        GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) Error during the SSH connection EX {ex.Message}");
                     }
                 }
             }
@@ -374,7 +372,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.CONNECTIONERROR).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                 DownloadOk = false;
             }
             return DownloadOk;
@@ -395,7 +393,7 @@ namespace RalraVel
             GlobalFuntions.WriteLog($"Try to upload file {localPath} to {remotePath}");
             try
             {
-                using (ScpClient scp = new ScpClient(host, username, password))
+                using (ScpClient scp = new ScpClient(host, port, username, password))
                 {
                     // A null PathToCreate skips directory creation and counts as success.
                     if (PathToCreate != null)
@@ -455,7 +453,7 @@ namespace RalraVel
 
                             if (ControlAbort == null)
                             {
-                                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
+                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
                             }
                             uploadOk = false;
                         }
@@ -470,14 +468,14 @@ namespace RalraVel
                     }
                     else
                     {
-                        GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Upload file : error creating directory {PathToCreate} )");
+                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file : error creating directory {PathToCreate} )");
                         uploadOk = false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
                 uploadOk = false;
             }
             return uploadOk;
@@ -550,7 +548,7 @@ namespace RalraVel
                                         }
                                         else
                                         {
-                                            GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Upload to LVM error read byte oversize");
+                                            GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload to LVM error read byte oversize");
                                             break;
                                         }
                                         ControlAbort = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
@@ -582,7 +580,7 @@ namespace RalraVel
                     }
                     catch (Exception ex)
                     {
-                        GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), "Upload to LVM error: " + ex.Message);
+                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Upload to LVM error: " + ex.Message);
                         uploadOk = false;
                     }
                 }
@@ -590,7 +588,7 @@ namespace RalraVel
                 {
                     // SCP branch; a false from MakeDir leaves uploadOk false and logs nothing
                     // here.
-                    using (ScpClient scp = new ScpClient(host, username, password))
+                    using (ScpClient scp = new ScpClient(host, port, username, password))
                     {
                         if (PathToCreate != null)
                         {
@@ -648,7 +646,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Upload error from {localPath} to {remotePath}: {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload error from {localPath} to {remotePath}: {ex.Message}");
             }
             return uploadOk;
         }
@@ -664,7 +662,7 @@ namespace RalraVel
             string commandWriteFile = $"dd if={ShellQuote(remoteTempPath)} of={ShellQuote($"/dev/{volumeGroup}/{lvName}")} bs=4M conv=fsync";
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     sshClient.Connect();
                     sshClient.RunCommand(commandWriteFile);
@@ -690,7 +688,7 @@ namespace RalraVel
 
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     sshClient.Connect();
 
@@ -728,7 +726,7 @@ namespace RalraVel
                             // removed below and the method still returns true.
                             if (line.Contains("dd:") && line.Contains("No such file"))
                             {
-                                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Error during write RAW: {line}");
+                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW: {line}");
                                 break;
                             }
                         }
@@ -740,7 +738,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Error during write RAW EX: {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW EX: {ex.Message}");
             }
             return result;
         }
@@ -754,7 +752,7 @@ namespace RalraVel
             bool result = false;
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     string command = "mkdir " + ShellQuote(remotePath);
                     sshClient.Connect();
@@ -783,7 +781,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"Make dir {remotePath} EX {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Make dir {remotePath} EX {ex.Message}");
             }
             return result;
         }
@@ -797,7 +795,7 @@ namespace RalraVel
             bool result = false;
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     string command = "qm suspend " + ShellQuote(vmId);
                     if (resume)
@@ -828,7 +826,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"SendFreezeCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFreezeCMD EX: {ex.Message}");
             }
             return result;
         }
@@ -842,7 +840,7 @@ namespace RalraVel
             bool result = false;
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     string command = "qm guest cmd " + ShellQuote(vmId) + " fsfreeze-freeze";
                     sshClient.Connect();
@@ -869,7 +867,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"SendFreezeCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFreezeCMD EX: {ex.Message}");
             }
             return result;
         }
@@ -882,7 +880,7 @@ namespace RalraVel
             bool result = false;
             try
             {
-                using (var sshClient = new SshClient(host, username, password))
+                using (var sshClient = new SshClient(host, port, username, password))
                 {
                     string command = "qm guest cmd " + ShellQuote(vmId) + " fsfreeze-thaw";
                     sshClient.Connect();
@@ -909,7 +907,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ExitCode.XFERFAILED).ToString(), $"SendFrezeThawCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFrezeThawCMD EX: {ex.Message}");
             }
             return result;
         }
@@ -920,7 +918,7 @@ namespace RalraVel
         /// </summary>
         public bool ImportDisk(string vmId, string diskPath, string volume, string format)
         {
-            using (var sshClient = new SshClient(host, username, password))
+            using (var sshClient = new SshClient(host, port, username, password))
             {
                 string command = $"qm importdisk {ShellQuote(vmId)} {ShellQuote(diskPath)} {ShellQuote(volume)} --format {ShellQuote(format)}";
                 sshClient.Connect();
@@ -952,7 +950,7 @@ namespace RalraVel
         /// </summary>
         public bool RemoveFile(string remotePath)
         {
-            using (var sftp = new SftpClient(host, username, password))
+            using (var sftp = new SftpClient(host, port, username, password))
             {
                 try
                 {
