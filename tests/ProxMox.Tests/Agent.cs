@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace ProxMox.Tests;
 
 /// <summary>The program, started as the platform starts it, and a client on its pipe IBPM&lt;pid&gt;.</summary>
-sealed class Agent : IDisposable
+public sealed class Agent : IDisposable
 {
     readonly Process _process;
     readonly NamedPipeClientStream _pipe;
