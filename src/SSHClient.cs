@@ -72,69 +72,81 @@ namespace RalraVel
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
             GlobalFuntions.WriteLog($"Start to download<SCP> disk {disk.path} to {localPath}");
-            using (var scp = new ScpClient(host, port, username, password))
+            try
             {
-                scp.Connect();
-                if (!scp.IsConnected)
+                using (var scp = new ScpClient(host, port, username, password))
                 {
-                    GlobalFuntions.WriteLog("<SCP> Connection failed ");
-                }
-                else
-                {
-                    using (var output = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                    scp.Connect();
+                    if (!scp.IsConnected)
                     {
-                        long totalBytes = 0;
-                        long BytesWritten = 0;
-                        var TimeToSendProgress = new Stopwatch();
-                        TimeToSendProgress.Start();
-                        // Five minutes here bounds each SCP operation wait rather than the whole
-                        // download.
-                        scp.OperationTimeout = TimeSpan.FromMinutes(5);
-                        // The SCP stream reports no total, so the file size is read through a
-                        // separate SFTP session first; ProgressStream needs it to compute
-                        // percentages.
-                        using (var sftp = new SftpClient(host, port, username, password))
-                        {
-                            sftp.Connect();
-                            var attributes = sftp.GetAttributes(disk.path);
-                            totalBytes = attributes.Size;
-                            sftp.Disconnect();
-                        }
-                        scp.Download(disk.path, new ProgressStream(output, totalBytes,
-                                    bytes =>
-                                    {
-                                        BytesWritten = bytes;
-                                    },
-                                   percent =>
-                                   {
-                                       // Progress goes to the client at most about once a second,
-                                       // plus once at exactly 100 so the final state is always
-                                       // sent.
-                                       if (TimeToSendProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
-                                       {
-                                           string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, 23, percent, BytesWritten, totalBytes);
-                                           if (jsonResponse != null)
-                                           {
-                                               PipeManager.SendLineToClient(jsonResponse);
-                                           }
-                                           TimeToSendProgress.Restart();
-                                       }
-                                       // Abort is polled on every progress callback; closing the
-                                       // output stream makes the next write throw, which ends the
-                                       // SCP download from inside the callback.
-                                       aborted = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
-                                       if (aborted != null)
-                                       {
-                                           output.Close();
-                                           DownloadOk = false;
-                                       }
-                                   }));
-                        // Reached only when Download returns without throwing.
-                        DownloadOk = true;
-                        BytesDownloaded = BytesWritten;
+                        GlobalFuntions.WriteLog("<SCP> Connection failed ");
                     }
-                    scp.Disconnect();
+                    else
+                    {
+                        using (var output = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                        {
+                            long totalBytes = 0;
+                            long BytesWritten = 0;
+                            var TimeToSendProgress = new Stopwatch();
+                            TimeToSendProgress.Start();
+                            // Five minutes here bounds each SCP operation wait rather than the whole
+                            // download.
+                            scp.OperationTimeout = TimeSpan.FromMinutes(5);
+                            // The SCP stream reports no total, so the file size is read through a
+                            // separate SFTP session first; ProgressStream needs it to compute
+                            // percentages.
+                            using (var sftp = new SftpClient(host, port, username, password))
+                            {
+                                sftp.Connect();
+                                var attributes = sftp.GetAttributes(disk.path);
+                                totalBytes = attributes.Size;
+                                sftp.Disconnect();
+                            }
+                            scp.Download(disk.path, new ProgressStream(output, totalBytes,
+                                        bytes =>
+                                        {
+                                            BytesWritten = bytes;
+                                        },
+                                       percent =>
+                                       {
+                                           // Progress goes to the client at most about once a second,
+                                           // plus once at exactly 100 so the final state is always
+                                           // sent.
+                                           if (TimeToSendProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
+                                           {
+                                               string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, 23, percent, BytesWritten, totalBytes);
+                                               if (jsonResponse != null)
+                                               {
+                                                   PipeManager.SendLineToClient(jsonResponse);
+                                               }
+                                               TimeToSendProgress.Restart();
+                                           }
+                                           // Abort is polled on every progress callback; closing the
+                                           // output stream makes the next write throw, which ends the
+                                           // SCP download from inside the callback.
+                                           aborted = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
+                                           if (aborted != null)
+                                           {
+                                               output.Close();
+                                               DownloadOk = false;
+                                           }
+                                       }));
+                            // Reached only when Download returns without throwing.
+                            DownloadOk = true;
+                            BytesDownloaded = BytesWritten;
+                        }
+                        scp.Disconnect();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                // An abort closes the output stream, so the download throws; only other failures are errors.
+                if (aborted == null)
+                {
+                    GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                }
+                DownloadOk = false;
             }
 
             stopwatch.Stop();
