@@ -89,7 +89,15 @@ namespace RalraVel
                     }                    
                 }catch { }
 
-                objIMpersonate = new Impersonation(impUserDomain, impUserName, impPassword);
+                try
+                {
+                    objIMpersonate = new Impersonation(impUserDomain, impUserName, impPassword);
+                }
+                catch (System.Security.SecurityException ex)
+                {
+                    ErrorCode = 21; //Network login error
+                    GlobalFuntions.WriteError(((int)ErrorCode).ToString(), "Error in impersonation of user " + impUserName + ": " + ex.Message);
+                }
             }
 
             if (networkUserName != null && networkPassword != null)

@@ -50,7 +50,9 @@ public class HostTests(Host host)
         using Agent agent = host.LoggedIn(out _);
         agent.Send(new JsonObject { ["op"] = "GLSVMDET", ["node"] = "pve" });
 
-        JsonObject web = NextReply(agent), db = NextReply(agent), end = NextReply(agent);
+        List<JsonObject> replies = new() { NextReply(agent) };
+        while (replies[^1]["data"]!["END"] == null) replies.Add(NextReply(agent));
+        JsonObject web = replies[0], db = replies[1];
 
         Assert.Equal("100", (string?)web["vm"]);
         Assert.Equal("web01", (string?)web["data"]!["name"]);
@@ -63,7 +65,8 @@ public class HostTests(Host host)
         Assert.Equal("/var/lib/vz/images/100/vm-100-disk-1.raw", (string?)disk["path"]);
         Assert.Equal(new FileInfo("/var/lib/vz/images/100/vm-100-disk-1.raw").Length.ToString(), (string?)disk["size"]);
         Assert.Equal("101", (string?)db["vm"]);
-        Assert.Equal("1", (string?)end["data"]!["END"]);
+        Assert.Equal("1", (string?)replies[^1]["data"]!["END"]);
+        Assert.Equal(Host.State()["vms"]!.AsObject().Count + 1, replies.Count);
     }
 
     [Fact]
