@@ -2,8 +2,8 @@ namespace RalraVel;
 
 /// <summary>
 /// Runs one backup of a single virtual machine into a destination folder, in the way of
-/// IncremetalBackup, with the inputs it is given: every disk, no snapshot. It records the run under
-/// the section named by the backup count.
+/// IncremetalBackup, with the inputs it is given. It records the run under the section named by the
+/// backup count.
 /// </summary>
 public class DifferentialBackup
 {
@@ -32,85 +32,14 @@ public class DifferentialBackup
     }
 
     /// <summary>
-    /// Returns the JSON to send back: an error, an abort result, or the data result. It returns null
-    /// when the configuration cannot be loaded.
+    /// Runs as IncremetalBackup does with these inputs (every disk, no snapshot, no copy moved
+    /// aside) and returns its reply; the log records the run as a "D" backup.
     /// </summary>
     public string MakeBackup(string destinationPath)
     {
-        System.Diagnostics.Stopwatch stopwatch = System.Diagnostics.Stopwatch.StartNew();
-        string responseJSON = null;
-        string vmName = _Vmid;
-        PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.LOADVMCONF);
-        GlobalFuntions.WriteLog("Loading virtual machine configuration ");
-        string vmconfigfile = VirtualMacineOperations.GetVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket);
-        if (vmconfigfile != null)
-        {
-            PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.CHECKVMDISKS);
-            GlobalFuntions.WriteLog("Checking virtual machine disks ");
-            List<VirtualMachieDisk> disks = OperationManager.GetVMDisks(_Node, _Vmid, _apiClient, _ticket);
-            bool AgentInstall = false;
-            VirtualMacineOperations.GetVirtualMachineTypeOS(vmconfigfile, ref vmName, ref AgentInstall);
-            GlobalFuntions.WriteStatusInfo("BackupType", "D");
-            GlobalFuntions.WriteStatusInfo("VMName", vmName);
-            GlobalFuntions.WriteStatusInfo("VMID", _Vmid);
-            long totalBytesDownloaded = 0;
-            int numDownloadedDisk = 0;
-            GlobalFuntions.WriteLog("Downloading virtual machine configuration file ");
-            PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.DOWNLOADVMCONF);
-            bool DownloadOKDisk = false;
-            responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
-            if (responseJSON == null)
-            {
-                if (VirtualMacineOperations.SaveVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket, destinationPath) == null)
-                {
-                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
-                    GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the download virtual machine configuration file");
-                }
-                else
-                {
-                    foreach (VirtualMachieDisk disk in disks)
-                    {
-                        long bytesdownloaded = 0;
-                        double milliseconds = 0;
-                        GlobalFuntions.WriteLog("Starting downloading disk");
-                        PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, disk.path, InfoStatusCodes.STARTDOWNLOADDISK);
-                        DownloadOKDisk = _sshClient.DownloadFile(_Node, _Vmid, disk, Path.Combine(destinationPath, disk.name), ref bytesdownloaded, ref milliseconds);
-                        responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
-                        if (responseJSON != null || !DownloadOKDisk)
-                        {
-                            DownloadOKDisk = false;
-                            break;
-                        }
-                        totalBytesDownloaded += bytesdownloaded;
-                        numDownloadedDisk++;
-                    }
-
-                    if (DownloadOKDisk && !JSONManager.SaveDiskConfiguration(Path.Combine(destinationPath, GlobalConstants.VirtaulMachineDisksFileName), disks))
-                    {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.SAVECONFIGURATIONDISK);
-                        GlobalFuntions.WriteError(ErrorCodes.SAVECONFIGURATIONDISK.ToString(), "Error during save disk configuration file");
-                        DownloadOKDisk = false;
-                    }
-
-                    if (DownloadOKDisk)
-                    {
-                        GlobalFuntions.WriteLog("Backup completed successfully");
-                        IniFile m_ConfigFile = new IniFile(_BackupConfigFile, true);
-                        m_ConfigFile.IniWriteValue("CONFIG", "Last", _backupCount.ToString("000"));
-                        m_ConfigFile.IniWriteValue(_backupCount.ToString("000"), "Date", DateTime.Now.ToString("yyyyMMddHHmm"));
-                        m_ConfigFile.IniWriteValue(_backupCount.ToString("000"), "DiscCopied", numDownloadedDisk.ToString());
-                        m_ConfigFile.IniWriteValue(_backupCount.ToString("000"), "TotalByteSaved", totalBytesDownloaded.ToString());
-                        m_ConfigFile.IniWriteValue(_backupCount.ToString("000"), "Milliseconds", stopwatch.ElapsedMilliseconds.ToString());
-                        responseJSON = JSONManager.PrepareDataToSend(Operation.BKVM, _Node, _Vmid, null, null, null, new int[0]);
-                    }
-                    else if (responseJSON == null)
-                    {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNLOADDISK);
-                        GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), "Error during the download of the disk");
-                    }
-                }
-            }
-        }
+        IncremetalBackup backup = new IncremetalBackup(_backupCount, _apiClient, _ticket, _sshClient, _Node, _Vmid, null, _BackupConfigFile, _DestinationRootPath, _disasterCopyPath, false);
+        string responseJSON = backup.MakeBackup(destinationPath);
+        GlobalFuntions.WriteStatusInfo("BackupType", "D");
         return responseJSON;
     }
 }
