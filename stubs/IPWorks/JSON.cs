@@ -152,9 +152,9 @@ public class JSON
         return path != null;
     }
 
+    /// <summary>Moves to the path; a path that is not there throws.</summary>
     public string XPath
     {
-        get => "$" + string.Concat(_path.Select(s => s is string n ? "." + n : "[" + s + "]"));
         set
         {
             if (!TryXPath(value))

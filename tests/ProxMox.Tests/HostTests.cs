@@ -34,6 +34,16 @@ public class HostTests(Host host)
     }
 
     [Fact]
+    public void EndsOnDoCloseAfterLogin()
+    {
+        using Agent agent = host.LoggedIn(out _);
+
+        agent.Send(new JsonObject { ["op"] = "DoClose" });
+
+        Assert.True(agent.Exited());
+    }
+
+    [Fact]
     public void ListsTheNodes()
     {
         using Agent agent = host.LoggedIn(out _);
