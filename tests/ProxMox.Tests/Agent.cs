@@ -91,7 +91,14 @@ static class Paths
         return Path.Combine(Root, project, "bin", configuration, tfm, file);
     }
 
-    public static string TempDir() => Directory.CreateTempSubdirectory("proxmox-tests-").FullName;
+    static readonly Lazy<string> RunDir = new(() =>
+    {
+        // Folders of earlier runs go when a run starts; this run's stay until the next.
+        foreach (string old in Directory.GetDirectories(Path.GetTempPath(), "proxmox-tests-*")) Directory.Delete(old, true);
+        return Directory.CreateTempSubdirectory("proxmox-tests-").FullName;
+    });
+
+    public static string TempDir() => Directory.CreateDirectory(Path.Combine(RunDir.Value, Path.GetRandomFileName())).FullName;
 
     /// <summary>An ini file of the program's, in sections of keys.</summary>
     public static Dictionary<string, Dictionary<string, string>> Ini(string path)
