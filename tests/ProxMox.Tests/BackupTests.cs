@@ -10,7 +10,7 @@ public class BackupTests(Host host)
     const string Disk1 = "/var/lib/vz/images/100/vm-100-disk-1.raw";
     const string Disk1Config = "local:100/vm-100-disk-1.raw,size=24M";
 
-    static JsonObject Bkvm(string dest, string vmid = "100", string type = "F", string maxCopies = "2", string snapshot = "0") => new()
+    public static JsonObject Bkvm(string dest, string vmid = "100", string type = "F", string maxCopies = "2", string snapshot = "0") => new()
     {
         ["op"] = "BKVM", ["node"] = "pve", ["vmid"] = vmid, ["path"] = dest, ["type"] = type, ["max_copies"] = maxCopies, ["makesnapshot"] = snapshot,
     };

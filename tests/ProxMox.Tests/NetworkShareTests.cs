@@ -17,10 +17,7 @@ public class NetworkShareTests(Host host)
         login["Network"] = Credentials("share-user");
         using Agent agent = host.LoggedIn(out string log, login);
 
-        JsonObject reply = agent.Reply(new JsonObject
-        {
-            ["op"] = "BKVM", ["node"] = "pve", ["vmid"] = "101", ["path"] = dest, ["type"] = "F", ["max_copies"] = "1", ["makesnapshot"] = "0",
-        });
+        JsonObject reply = agent.Reply(BackupTests.Bkvm(dest, "101", maxCopies: "1"));
 
         Assert.Equal("1", (string?)reply["result"]);
         string[] entries = Paths.Ini(log)["Log"].Values.ToArray();
@@ -41,10 +38,7 @@ public class NetworkShareTests(Host host)
         impersonation["Impersonation"] = Credentials("no-such-user");
         using (Agent agent = host.LoggedIn(out _, impersonation))
         {
-            JsonObject reply = agent.Reply(new JsonObject
-            {
-                ["op"] = "BKVM", ["node"] = "pve", ["vmid"] = "101", ["path"] = dest, ["type"] = "F", ["max_copies"] = "1", ["makesnapshot"] = "0",
-            });
+            JsonObject reply = agent.Reply(BackupTests.Bkvm(dest, "101", maxCopies: "1"));
             Assert.Equal("21", (string?)reply["errorcode"]);
         }
     }

@@ -13,12 +13,9 @@ public class RestoreTests(Host host)
     static string Backup(Agent agent, string vmid, string diskConfig)
     {
         string dest = Paths.TempDir();
-        JsonObject reply = agent.Reply(new JsonObject
-        {
-            ["op"] = "BKVM", ["node"] = "pve", ["vmid"] = vmid, ["path"] = dest, ["type"] = "F", ["max_copies"] = "1", ["makesnapshot"] = "0",
-            ["disks"] = new JsonArray(new JsonObject { ["info"] = diskConfig }),
-        });
-        Assert.Equal("1", (string?)reply["result"]);
+        JsonObject request = BackupTests.Bkvm(dest, vmid, maxCopies: "1");
+        request["disks"] = new JsonArray(new JsonObject { ["info"] = diskConfig });
+        Assert.Equal("1", (string?)agent.Reply(request)["result"]);
         return Path.Combine(dest, vmid, "001");
     }
 
