@@ -28,6 +28,8 @@ public class JSONElement
 public class JSON
 {
     private JsonNode? _root;
+    private static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private List<object> _path = new();   // property names and array indexes from the root to the current element
     private int _rootInserts;
     private bool _prettyPrint;
@@ -176,7 +178,7 @@ public class JSON
 
     private static string TextOf(JsonNode? node) => node == null ? "null"
         : node.GetValueKind() == JsonValueKind.String ? node.GetValue<string>()
-        : node.ToJsonString(new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+        : node.ToJsonString(Compact);
 
     public JSONXElementTypes XElementType => (JSONXElementTypes)TypeOf(Node(_path));
 
@@ -226,7 +228,7 @@ public class JSON
     /// <summary>Writes the parsed tree, with its changes, to OutputData.</summary>
     public void Save()
     {
-        OutputData = _root?.ToJsonString(new JsonSerializerOptions { WriteIndented = _prettyPrint, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }) ?? "";
+        OutputData = _root?.ToJsonString(_prettyPrint ? Indented : Compact) ?? "";
     }
 
     // ---- writing: the text goes to OutputData, and to OutputFile when one is set, on Flush ----
@@ -271,11 +273,12 @@ public class JSON
             return;
         }
         _writer.Flush();
-        OutputData = Encoding.UTF8.GetString(_written.ToArray());
+        byte[] text = _written.ToArray();
+        OutputData = Encoding.UTF8.GetString(text);
         if (OutputFile != "")
         {
             using FileStream file = new(OutputFile, Overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write);
-            file.Write(_written.ToArray());
+            file.Write(text);
         }
     }
 }
