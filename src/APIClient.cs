@@ -62,20 +62,28 @@ namespace RalraVel
         }
 
         /// <summary>
-        /// The text of $.data in a body, or null.
+        /// The body parsed, or null.
         /// </summary>
-        private static string? DataText(string? body, string xpath = "$.data")
+        private static JSON? Parse(string? body)
         {
-            if (body == null)
-            {
-                return null;
-            }
-            JSON json = JSONManager.ParseJSONFromString(body);
+            return body == null ? null : JSONManager.ParseJSONFromString(body);
+        }
+
+        /// <summary>
+        /// The text at the path (by default $.data) of a parsed body, or null.
+        /// </summary>
+        private static string? DataText(JSON? json, string xpath = "$.data")
+        {
             if (json != null && json.TryXPath(xpath))
             {
                 return json.XText;
             }
             return null;
+        }
+
+        private static string? DataText(string? body, string xpath = "$.data")
+        {
+            return DataText(Parse(body), xpath);
         }
 
         private static string Part(string value)
@@ -102,12 +110,13 @@ namespace RalraVel
             (int status, string? body) = Send(HttpMethod.Post, "/access/ticket", null, Form(("username", username), ("password", password)));
             if (status >= 200 && status < 300)
             {
-                string? value = DataText(body, "$.data.ticket");
+                JSON? json = Parse(body);
+                string? value = DataText(json, "$.data.ticket");
                 if (value != null)
                 {
                     ticket.Ticket = value;
-                    ticket.CSRFPreventionToken = DataText(body, "$.data.CSRFPreventionToken") ?? string.Empty;
-                    ticket.Username = DataText(body, "$.data.username") ?? username;
+                    ticket.CSRFPreventionToken = DataText(json, "$.data.CSRFPreventionToken") ?? string.Empty;
+                    ticket.Username = DataText(json, "$.data.username") ?? username;
                     return true;
                 }
             }
@@ -184,7 +193,7 @@ namespace RalraVel
         {
             while (true)
             {
-                string? body = Call(HttpMethod.Get, "/nodes/" + Part(node) + "/tasks/" + Part(upid) + "/status", ticket);
+                JSON? body = Parse(Call(HttpMethod.Get, "/nodes/" + Part(node) + "/tasks/" + Part(upid) + "/status", ticket));
                 string? status = DataText(body, "$.data.status");
                 if (status == null)
                 {

@@ -13,8 +13,9 @@ work=/var/lib/pve-standin
 
 if ! command -v jq > /dev/null || ! command -v gcc > /dev/null || [ ! -x /usr/sbin/sshd ]; then
   export DEBIAN_FRONTEND=noninteractive
-  apt-get install -y -qq --no-install-recommends openssh-server jq gcc libc6-dev > /dev/null 2>&1 ||
-    { apt-get update -qq && apt-get install -y -qq --no-install-recommends openssh-server jq gcc libc6-dev > /dev/null; }
+  packages="openssh-server jq gcc libc6-dev"
+  apt-get install -y -qq --no-install-recommends $packages > /dev/null 2>&1 ||
+    { apt-get update -qq && apt-get install -y -qq --no-install-recommends $packages > /dev/null; }
 fi
 
 id "$ssh_user" > /dev/null 2>&1 || useradd -m -s /bin/bash "$ssh_user"

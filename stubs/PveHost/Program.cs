@@ -157,13 +157,14 @@ api.MapPost("/nodes/{node}/storage/{storage}/content", async (string node, strin
     JsonObject p = await Params(req);
     string? filename = Text(p, "filename");
     string? vmid = Text(p, "vmid");
-    string? path = filename == null || vmid == null ? null : VolumePath(storage + ":" + (IsLvm(storage) ? filename : vmid + "/" + filename));
+    string volid = storage + ":" + (IsLvm(storage) ? filename : vmid + "/" + filename);
+    string? path = filename == null || vmid == null ? null : VolumePath(volid);
     long? size = Size(Text(p, "size"));
     if (!NodeExists(node) || path == null || size == null) return Error("unable to allocate volume");
     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
     using (FileStream file = new(path, FileMode.Create)) file.SetLength(size.Value);
     File.SetUnixFileMode(path, (UnixFileMode)0b110_110_110);
-    return Data(storage + ":" + (IsLvm(storage) ? filename : vmid + "/" + filename));
+    return Data(volid);
 });
 
 api.MapPost("/nodes/{node}/qemu/{vmid}/snapshot", async (string node, string vmid, HttpRequest req) =>
