@@ -64,13 +64,8 @@ internal class BackupManager
         BackupConfigFile = null;
         ErrorCode = 0;
 
-        // Impersonation comes first because a network share may be unreadable until it succeeds.
-        // The handle is kept in a field so DoBackup can dispose it after the copy.
-        _objImp = NetworkUtility.getNetworkImpersonationRights(_DestinationRootPath, this._ImperonationUsername, this._ImperonationPassword, this._NetWorkUsername, this._NetWorkPassword, out ErrorCode);
-        if (ErrorCode == 0)
-        {
-            ErrorCode = GlobalFuntions.TryToWritePath(this._DestinationRootPath);
-        }
+        // DoBackup has already done the impersonation, which a network share may need.
+        ErrorCode = GlobalFuntions.TryToWritePath(this._DestinationRootPath);
 
         if (ErrorCode==0) {
             try
@@ -221,78 +216,85 @@ internal class BackupManager
         String responseJSON = null;
         String backupPath = null;
         String BackupConfigFile = null;
-        // A user abort is checked before any work and again before the folders change. A non-null
-        // result is the abort reply.
-        responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
-        if (responseJSON == null)
+        try
         {
-            // The -1 check catches a missing copy limit, because the field starts at -1.
-            if (this._DestinationRootPath == null || this._Vmid == null || this._Node == null || this._backupType == null || this._MaxCopies == -1)
+            // A user abort is checked before any work and again before the folders change. A
+            // non-null result is the abort reply.
+            responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
+            if (responseJSON == null)
             {
-                responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.PARAMNOTCORRECT);
-                GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Invalid backup parameters");
-            }
-            else
-            {
-                PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.CHECKDESTPATH);
-                GlobalFuntions.WriteLog("Check if destination path " + this._DestinationRootPath+ " exists ");
-                if (!System.IO.Path.Exists(this._DestinationRootPath))
+                // The -1 check catches a missing copy limit, because the field starts at -1.
+                if (this._DestinationRootPath == null || this._Vmid == null || this._Node == null || this._backupType == null || this._MaxCopies == -1)
                 {
-                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DESTPATHNOTEXIST);
-                    GlobalFuntions.WriteError(((int)ErrorCodes.DESTPATHNOTEXIST).ToString(), "Backup path doesn't exists");
+                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.PARAMNOTCORRECT);
+                    GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Invalid backup parameters");
                 }
                 else
                 {
-                    responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
-                    if (responseJSON == null)
+                    PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.CHECKDESTPATH);
+                    // Impersonation comes first because a network share may be unreadable until it
+                    // succeeds. The handle is kept in a field so it can be disposed after the copy.
+                    _objImp = NetworkUtility.getNetworkImpersonationRights(_DestinationRootPath, this._ImperonationUsername, this._ImperonationPassword, this._NetWorkUsername, this._NetWorkPassword, out int impersonationError);
+                    GlobalFuntions.WriteLog("Check if destination path " + this._DestinationRootPath+ " exists ");
+                    if (impersonationError != 0)
                     {
-                        PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.MAKEDESTPATH);
-                        GlobalFuntions.WriteLog("Making destination path ");
-                        int tmpError=0;
-                        if (!MakeBackupFiles(out backupPath, out _disasterCopyPath, out BackupConfigFile, out tmpError))
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, impersonationError);
+                    }
+                    else if (!System.IO.Path.Exists(this._DestinationRootPath))
+                    {
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DESTPATHNOTEXIST);
+                        GlobalFuntions.WriteError(((int)ErrorCodes.DESTPATHNOTEXIST).ToString(), "Backup path doesn't exists");
+                    }
+                    else
+                    {
+                        responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
+                        if (responseJSON == null)
                         {
-                            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, tmpError);
-                            GlobalFuntions.WriteError(tmpError.ToString(), "Failed during backup path and files creation");
-                        }
-                        else if (backupPath != null && BackupConfigFile != null)
-                        {
-                            GlobalFuntions.WriteStatusInfo("BackupNumber", this._backupCount.ToString());
-                            // Slot 1 always gets a full copy whatever the type, because each
-                            // rotation cycle starts from a complete backup.
-                            if (this._backupCount == 1)
+                            PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.MAKEDESTPATH);
+                            GlobalFuntions.WriteLog("Making destination path ");
+                            int tmpError=0;
+                            if (!MakeBackupFiles(out backupPath, out _disasterCopyPath, out BackupConfigFile, out tmpError))
                             {
-                                PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,(int)InfoStatusCodes.STARTFULLBACKUP);
-                                GlobalFuntions.WriteLog("Try to Make full backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
-                                FullBackup operation = new FullBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
-                                responseJSON = operation.MakeBackup(backupPath);
+                                responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, tmpError);
+                                GlobalFuntions.WriteError(tmpError.ToString(), "Failed during backup path and files creation");
                             }
-                            else
+                            else if (backupPath != null && BackupConfigFile != null)
                             {
-                                // MakeBackupFiles has already created this folder. This call has
-                                // no effect when the folder exists.
-                                Directory.CreateDirectory(backupPath);
-                                if (this._backupType == BackupTypes.Full)
+                                GlobalFuntions.WriteStatusInfo("BackupNumber", this._backupCount.ToString());
+                                // Slot 1 always gets a full copy whatever the type, because each
+                                // rotation cycle starts from a complete backup.
+                                if (this._backupCount == 1)
                                 {
                                     PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,(int)InfoStatusCodes.STARTFULLBACKUP);
                                     GlobalFuntions.WriteLog("Try to Make full backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
                                     FullBackup operation = new FullBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
                                     responseJSON = operation.MakeBackup(backupPath);
                                 }
-                                else if (this._backupType == BackupTypes.Incremental)
+                                else
                                 {
-                                    GlobalFuntions.WriteLog("Try to Make Incremental backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
-                                    IncremetalBackup objIncremetalBackup = new IncremetalBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid,this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
-                                    responseJSON = objIncremetalBackup.MakeBackup(backupPath);
-                                }
-                                else if (this._backupType == BackupTypes.Differential)
-                                {
-                                    GlobalFuntions.WriteLog("Try to Make Differential backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
-                                    // The differential branch receives neither the disk filter nor
-                                    // the rename path, so a failure here cannot restore the "_dc"
-                                    // copy.
-                                    DifferentialBackup objDifferentialBackup = new DifferentialBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, BackupConfigFile, this._DestinationRootPath);
+                                    // MakeBackupFiles has already created this folder. This call has
+                                    // no effect when the folder exists.
+                                    Directory.CreateDirectory(backupPath);
+                                    if (this._backupType == BackupTypes.Full)
+                                    {
+                                        PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,(int)InfoStatusCodes.STARTFULLBACKUP);
+                                        GlobalFuntions.WriteLog("Try to Make full backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
+                                        FullBackup operation = new FullBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
+                                        responseJSON = operation.MakeBackup(backupPath);
+                                    }
+                                    else if (this._backupType == BackupTypes.Incremental)
+                                    {
+                                        GlobalFuntions.WriteLog("Try to Make Incremental backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
+                                        IncremetalBackup objIncremetalBackup = new IncremetalBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid,this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
+                                        responseJSON = objIncremetalBackup.MakeBackup(backupPath);
+                                    }
+                                    else if (this._backupType == BackupTypes.Differential)
+                                    {
+                                        GlobalFuntions.WriteLog("Try to Make Differential backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
+                                        DifferentialBackup objDifferentialBackup = new DifferentialBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath);
 
-                                    responseJSON = objDifferentialBackup.MakeBackup(backupPath);
+                                        responseJSON = objDifferentialBackup.MakeBackup(backupPath);
+                                    }
                                 }
                             }
                         }
@@ -300,16 +302,19 @@ internal class BackupManager
                 }
             }
         }
-        try
+        finally
         {
-            // Impersonation is released on every path, including errors. Exceptions from Dispose
-            // are ignored so they cannot replace the reply.
-            if (_objImp!=null)
+            try
             {
-                _objImp.Dispose();
+                // Impersonation is released on every path, including errors and exceptions.
+                // Exceptions from Dispose are ignored so they cannot replace the reply.
+                if (_objImp!=null)
+                {
+                    _objImp.Dispose();
+                }
             }
+            catch { }
         }
-        catch { }
         return responseJSON;
     }
 }

@@ -16,8 +16,9 @@ public class DifferentialBackup
     private string _Vmid;
     private string _Node;
     private string _BackupConfigFile;
+    private string[] _lsdisks;
 
-    public DifferentialBackup(int BackupCount, APIClient ApiClient, ApiTicket Ticket, SSHClient SshClient, string nodeId, string VmID, string BackupConfigFile, string DestinationPath)
+    public DifferentialBackup(int BackupCount, APIClient ApiClient, ApiTicket Ticket, SSHClient SshClient, string nodeId, string VmID, string[] lsdisks, string BackupConfigFile, string DestinationPath, string DisasterCopyPath)
     {
         this._DestinationRootPath = DestinationPath;
         this._apiClient = ApiClient;
@@ -27,17 +28,18 @@ public class DifferentialBackup
         this._Vmid = VmID;
         this._Node = nodeId;
         this._backupCount = BackupCount;
-        this._disasterCopyPath = "";
+        this._disasterCopyPath = DisasterCopyPath;
         this._BackupConfigFile = BackupConfigFile;
+        this._lsdisks = lsdisks;
     }
 
     /// <summary>
-    /// Runs as IncremetalBackup does with these inputs (every disk, no snapshot, no copy moved
-    /// aside) and returns its reply; the log records the run as a "D" backup.
+    /// Runs as IncremetalBackup does with these inputs (the disk filter and the copy moved aside,
+    /// no snapshot) and returns its reply; the log records the run as a "D" backup.
     /// </summary>
     public string MakeBackup(string destinationPath)
     {
-        IncremetalBackup backup = new IncremetalBackup(_backupCount, _apiClient, _ticket, _sshClient, _Node, _Vmid, null, _BackupConfigFile, _DestinationRootPath, _disasterCopyPath, false);
+        IncremetalBackup backup = new IncremetalBackup(_backupCount, _apiClient, _ticket, _sshClient, _Node, _Vmid, _lsdisks, _BackupConfigFile, _DestinationRootPath, _disasterCopyPath, false);
         string responseJSON = backup.MakeBackup(destinationPath);
         GlobalFuntions.WriteStatusInfo("BackupType", "D");
         return responseJSON;

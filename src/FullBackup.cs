@@ -47,13 +47,14 @@ internal class FullBackup
     }
 
     /// <summary>
-    /// Returns null when the machine config cannot be read, because no branch sets a reply in that
-    /// case.
+    /// Returns the reply: the data result with warnings, an error, or the abort result. On any
+    /// failure the slot folder is rolled back.
     /// </summary>
     public string MakeBackup(string destinationPath)
     {
         _stopwatch.Start();
         String responseJSON = null;
+        bool lOperationTerminated = false;
         string vmName =this._Vmid.ToString();
         PipeManager.SendOperationStatus(Operation.BKVM, this._Node,  this._Vmid, status: (int)InfoStatusCodes.LOADVMCONF);
         GlobalFuntions.WriteLog("Loading virtual machine configuration ");
@@ -82,7 +83,6 @@ internal class FullBackup
                 GlobalFuntions.WriteLog("Downloading virtual machine configuration file ");
                 PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: (int)InfoStatusCodes.DOWNLOADVMCONF);
 
-                bool lOperationTerminated = false;
                 responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
                 if (responseJSON == null)
                 {
@@ -221,7 +221,7 @@ internal class FullBackup
 
                                 // The "_dc" copy is discarded only after the record file is
                                 // updated. Until then it is the only earlier copy of this slot.
-                                if (this._disasterCopyPath != null)
+                                if (!string.IsNullOrEmpty(this._disasterCopyPath))
                                 {
                                     DirectoryInfo discasterCopy = new DirectoryInfo(this._disasterCopyPath);
                                     if (discasterCopy.Exists)
@@ -238,25 +238,6 @@ internal class FullBackup
                                     responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNLOADDISK);
                                     GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), "Error during the download of the disk");
                                 }
-                                // On failure the partial folder is deleted and the "_dc" copy is
-                                // moved back under the slot name. With an empty rename path
-                                // nothing is rolled back and the partial files remain.
-                                if (this._disasterCopyPath != "")
-                                {
-                                    DirectoryInfo discasterCopy = new DirectoryInfo(destinationPath);
-                                    if (discasterCopy.Exists)
-                                    {
-                                        discasterCopy.Delete(true);
-                                    }
-                                    if (this._disasterCopyPath != null)
-                                    {
-                                        DirectoryInfo bkDirectory = new DirectoryInfo(this._disasterCopyPath);
-                                        if (bkDirectory.Exists)
-                                        {
-                                            bkDirectory.MoveTo(destinationPath);
-                                        }
-                                    }
-                                }
                             }
                         }
                     }
@@ -268,7 +249,31 @@ internal class FullBackup
                 GlobalFuntions.WriteError(((int)ErrorCodes.NODISKTODOWNLOAD).ToString(), "No disk to download");
 
             }
-            _stopwatch.Stop();
+        }
+        else
+        {
+            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
+            GlobalFuntions.WriteError(((int)ErrorCodes.DOWNVMCONF).ToString(), "Error during the load of virtual machine configuration");
+        }
+        _stopwatch.Stop();
+        // On any failure (configuration, snapshot, disk or abort) the partial folder is deleted
+        // and the "_dc" copy is moved back under the slot name. With an empty rename path nothing
+        // is rolled back and the partial files remain.
+        if (!lOperationTerminated && this._disasterCopyPath != "")
+        {
+            DirectoryInfo discasterCopy = new DirectoryInfo(destinationPath);
+            if (discasterCopy.Exists)
+            {
+                discasterCopy.Delete(true);
+            }
+            if (this._disasterCopyPath != null)
+            {
+                DirectoryInfo bkDirectory = new DirectoryInfo(this._disasterCopyPath);
+                if (bkDirectory.Exists)
+                {
+                    bkDirectory.MoveTo(destinationPath);
+                }
+            }
         }
         return responseJSON;
     }

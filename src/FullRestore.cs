@@ -64,9 +64,7 @@ public class FullRestore
             if (checkDiskResult == null)
             {
                 PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)InfoStatusCodes.CHECKVMDISKS);
-                // This abort check uses the backup operation code, while the checks inside the
-                // loop use the restore code.
-                responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
+                responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
                 if (responseJSON == null)
                 {
 

@@ -58,13 +58,13 @@ namespace RalraVel
 
         /// <summary>
         /// Returns the JSON to send back: an error, an abort result, or the data result with
-        /// warnings. It returns null when the configuration cannot be loaded, because no branch
-        /// sets RetJson on that path.
+        /// warnings. On any failure the slot folder is rolled back.
         /// </summary>
         public string MakeBackup(string destinationPath)
         {
             _stopwatch.Start();
             string RetJson = null;
+            bool DownloadOKDisk = false;
             // Stays the id text unless the configuration supplies a name through the ref argument
             // below.
             string vmName = _Vmid.ToString();
@@ -88,7 +88,6 @@ namespace RalraVel
                     string SnapShotName = null;
                     GlobalFuntions.WriteLog("Downloading virtual machine configuration file ");
                     PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.DOWNLOADVMCONF, null, null, null);
-                    bool DownloadOKDisk = false;
                     // A non-null result means the user aborted; every later step is skipped and
                     // that result is returned as is.
                     RetJson = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
@@ -220,30 +219,6 @@ namespace RalraVel
                                         RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNLOADDISK);
                                         GlobalFuntions.WriteError(((int)(ErrorCodes.DOWNLOADDISK)).ToString(), "Error during the download of the disk");
                                     }
-                                    // On failure, the partial destination is deleted and the
-                                    // disaster copy is moved into its place. A null path passes
-                                    // this check, and only the inner test keeps it from the move.
-                                    if (_disasterCopyPath != "")
-                                    {
-                                        DirectoryInfo dir = new DirectoryInfo(destinationPath);
-                                        if (dir.Exists)
-                                        {
-                                            dir.Delete(true);
-                                        }
-                                        {
-                                            if (_disasterCopyPath != null)
-                                            {
-                                                DirectoryInfo dir2 = new DirectoryInfo(_disasterCopyPath);
-                                                if (dir2.Exists)
-                                                {
-                                                    // MoveTo requires destinationPath not to exist,
-                                                    // which the recursive delete just above provides.
-                                                    dir2.MoveTo(destinationPath);
-                                                }
-                                            }
-                                        }
-                                    }
-
                                 }
                             }
                         }
@@ -254,8 +229,35 @@ namespace RalraVel
                     RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.NODISKTODOWNLOAD);
                     GlobalFuntions.WriteError(((int)(ErrorCodes.NODISKTODOWNLOAD)).ToString(), "No disk to download");
                 }
-                // Skipped when configuration loading fails, leaving the stopwatch running.
-                _stopwatch.Stop();
+            }
+            else
+            {
+                RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
+                GlobalFuntions.WriteError(((int)(ErrorCodes.DOWNVMCONF)).ToString(), "Error during the load of virtual machine configuration");
+            }
+            _stopwatch.Stop();
+            // On any failure (configuration, snapshot, disk or abort), the partial destination is
+            // deleted and the disaster copy is moved into its place. A null path passes this
+            // check, and only the inner test keeps it from the move.
+            if (!DownloadOKDisk && _disasterCopyPath != "")
+            {
+                DirectoryInfo dir = new DirectoryInfo(destinationPath);
+                if (dir.Exists)
+                {
+                    dir.Delete(true);
+                }
+                {
+                    if (_disasterCopyPath != null)
+                    {
+                        DirectoryInfo dir2 = new DirectoryInfo(_disasterCopyPath);
+                        if (dir2.Exists)
+                        {
+                            // MoveTo requires destinationPath not to exist,
+                            // which the recursive delete just above provides.
+                            dir2.MoveTo(destinationPath);
+                        }
+                    }
+                }
             }
             return RetJson;
         }

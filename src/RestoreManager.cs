@@ -62,40 +62,47 @@ namespace RalraVel
         public string? DoRestore()
         {
             string? sResult = null;
-            if (_Node == null || _VmRestoreName == null || _RestoreType == null || _RestoreRootPath == null)
+            try
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Missing restore parameters");
-                sResult = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.PARAMNOTCORRECT);
-            }else
-            {
-                //Controllo integrità
-                int ErrorCode;
-                if (!ControlRestorePath(out ErrorCode))
+                if (_Node == null || _VmRestoreName == null || _RestoreType == null || _RestoreRootPath == null)
                 {
-                    GlobalFuntions.WriteError(ErrorCode.ToString(), $"Restore path doesn't exist");
-                    sResult = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCode);
-                }
-                else
-                {                    
-                    sResult = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM); //Aborted by user
-                    if (sResult == null)
+                    GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Missing restore parameters");
+                    sResult = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.PARAMNOTCORRECT);
+                }else
+                {
+                    //Controllo integrità
+                    int ErrorCode;
+                    if (!ControlRestorePath(out ErrorCode))
                     {
-                        //FULL
-                        if (_RestoreType == BackupTypes.Full)
+                        GlobalFuntions.WriteError(ErrorCode.ToString(), $"Restore path doesn't exist");
+                        sResult = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCode);
+                    }
+                    else
+                    {                    
+                        sResult = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM); //Aborted by user
+                        if (sResult == null)
                         {
-                            FullRestore objFull = new FullRestore(_apiClient, _ticket, _sshClient, _Node, _VmRestoreName, _Disks, _RestoreRootPath );
-                            sResult = objFull.MakeRestore();
+                            //FULL
+                            if (_RestoreType == BackupTypes.Full)
+                            {
+                                FullRestore objFull = new FullRestore(_apiClient, _ticket, _sshClient, _Node, _VmRestoreName, _Disks, _RestoreRootPath );
+                                sResult = objFull.MakeRestore();
+                            }
                         }
                     }
                 }
             }
-            try
+            finally
             {
-                if(_objImp != null )
+                // The impersonation is released on every path, exceptions included.
+                try
                 {
-                    _objImp.Dispose();
-                }
-            }catch { }
+                    if(_objImp != null )
+                    {
+                        _objImp.Dispose();
+                    }
+                }catch { }
+            }
 
 
             return sResult;

@@ -310,13 +310,17 @@ namespace RalraVel
                                 }
                             }
 
-                            // EndExecute waits for dd to exit; reaching the next lines means the
-                            // stream was read to the end.
+                            // EndExecute waits for dd to exit; its exit status tells whether the
+                            // whole volume was read.
                             cmd.EndExecute(asyncResult);
 
                             stopwatch.Stop();
                             millisecondstodo = stopwatch.ElapsedMilliseconds;
-                            DownloadOk = true;
+                            DownloadOk = cmd.ExitStatus == 0;
+                            if (!DownloadOk)
+                            {
+                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) dd failed on disk {disk.info}: {cmd.Error}");
+                            }
                         }
                         catch (Exception ex)
                         {
@@ -449,9 +453,8 @@ namespace RalraVel
                                             timerProgress.Start();
                                         }
                                     }
-                                    // Abort is checked against the backup operation, not REVM, so
-                                    // only a backup abort stops this upload.
-                                    ControlAbort = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
+                                    // An abort of the restore stops this upload.
+                                    ControlAbort = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
                                     if (ControlAbort != null)
                                     {
                                         fileStream.Close();
@@ -530,9 +533,9 @@ namespace RalraVel
 
                                     var asyncResult = command.BeginExecute();
 
-                                    // OutputStream is used as dd's stdin here; bytes written to it
-                                    // go to the remote command's input.
-                                    var stdin = command.OutputStream;
+                                    // The input stream is dd's stdin; bytes written to it go to
+                                    // the remote command's input.
+                                    var stdin = command.CreateInputStream();
                                     var stderr = command.ExtendedOutputStream;
 
                                     byte[] buffer = new byte[blockSizeMB * 1024 * 1024];
@@ -665,8 +668,7 @@ namespace RalraVel
 
         /// <summary>
         /// Copies a temp raw file onto /dev/volumeGroup/lvName and then deletes the temp file.
-        /// Returns true once both commands are sent; dd's exit status is not checked and exceptions
-        /// are swallowed.
+        /// Returns true only when dd exits with status 0; an exception is logged and gives false.
         /// </summary>
         public bool WriteRAWToLVM(string remoteTempPath, string lvName, string volumeGroup = "pve")
         {
@@ -677,14 +679,15 @@ namespace RalraVel
                 using (var sshClient = new SshClient(host, port, username, password))
                 {
                     sshClient.Connect();
-                    sshClient.RunCommand(commandWriteFile);
+                    var ddCommand = sshClient.RunCommand(commandWriteFile);
                     sshClient.RunCommand($"rm -f {ShellQuote(remoteTempPath)}");
                     sshClient.Disconnect();
-                    result = true;
+                    result = ddCommand.ExitStatus == 0;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW EX: {ex.Message}");
             }
             return result;
         }
@@ -706,16 +709,21 @@ namespace RalraVel
 
                     using (var shellStream = sshClient.CreateShellStream("dd-stream", 80, 24, 800, 600, 4096))
                     {
-                        shellStream.WriteLine(commandWriteFile);
+                        // The shell prints dd's exit status and then exits, which closes the
+                        // stream and ends the loop below however long dd runs or stays silent.
+                        shellStream.WriteLine(commandWriteFile + "; echo \"dd exit $?\"; exit");
                         string line;
 
                         var timerProgress = new Stopwatch();
                         timerProgress.Start();
-                        // ReadLine returns null after 5 seconds with no output, which ends the
-                        // loop; a silence of that length is taken as dd having finished.
-                        while ((line = shellStream.ReadLine(TimeSpan.FromSeconds(5))) != null)
+                        while ((line = shellStream.ReadLine()) != null)
                         {
                             line = line.Trim();
+                            var matchExit = System.Text.RegularExpressions.Regex.Match(line, @"^dd exit (\d+)$");
+                            if (matchExit.Success)
+                            {
+                                result = matchExit.Groups[1].Value == "0";
+                            }
 
                             // dd progress lines begin with the byte count, e.g. "1048576 bytes
                             // ..." against a 4194304-byte file gives 25 percent.
@@ -735,7 +743,7 @@ namespace RalraVel
                                 }
                             }
                             // A missing source or target stops reading; the temp file is still
-                            // removed below and the method still returns true.
+                            // removed below and the method returns false.
                             if (line.Contains("dd:") && line.Contains("No such file"))
                             {
                                 GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW: {line}");
@@ -745,11 +753,11 @@ namespace RalraVel
                     }
                     sshClient.RunCommand($"rm -f {ShellQuote(remoteTempPath)}");
                     sshClient.Disconnect();
-                    result = true;
                 }
             }
             catch (Exception ex)
             {
+                result = false;
                 GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW EX: {ex.Message}");
             }
             return result;

@@ -66,10 +66,9 @@ namespace RalraVel
 					}
 					if (json.TryXPath("$.data.used"))
 					{
-						int istm = 0;
-						// TryParse leaves istm at 0 when the text is not a number, so a malformed
-						// "used" sets the member to 0.
-						int.TryParse(json.XText, out istm);
+						long istm = 0;
+						// Used is parsed as 64-bit, as size is; text that is not a number gives 0.
+						Int64.TryParse(json.XText, out istm);
 						used = istm;
 					}
                     if (json.TryXPath("$.data.size"))

@@ -131,6 +131,7 @@ namespace RalraVel
             }
             catch (Exception)
             {
+                ret = null;
             }
             return ret;
         }
@@ -364,7 +365,6 @@ namespace RalraVel
                                     }
                                 }
                                 jsonToPost.EndObject();
-                                jsonToPost.Parse();
                             }
                             else
                             {
@@ -402,6 +402,7 @@ namespace RalraVel
             {
                 int Errorcode = (int)ErrorCodes.CREATEVM;
                 GlobalFuntions.WriteError(Errorcode.ToString(), "Create virtual machine failed EX: " + ex.Message);
+                RestorePveID = 0;
             }
             return RestorePveID;
         }

@@ -89,14 +89,19 @@ public class BackupTests(Host host)
         using Agent agent = host.LoggedIn(out string log);
         Assert.Equal("1", (string?)agent.Reply(Bkvm(dest, type: type, maxCopies: "3"))["result"]);
         Assert.Equal("FULL", Paths.Ini(log)["Status"]["BackupType"]);
+        string slot = Path.Combine(dest, "100", "002");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(slot).FullName, "old"), "");
+        JsonObject request = Bkvm(dest, type: type, maxCopies: "3");
+        request["disks"] = new JsonArray(new JsonObject { ["info"] = Disk1Config });
 
-        JsonObject reply = agent.Reply(Bkvm(dest, type: type, maxCopies: "3"));
+        JsonObject reply = agent.Reply(request);
 
         Assert.Equal("1", (string?)reply["result"]);
         Assert.Equal(type, Paths.Ini(log)["Status"]["BackupType"]);
-        string slot = Path.Combine(dest, "100", "002");
         Assert.Equal(File.ReadAllBytes(Disk1), File.ReadAllBytes(Path.Combine(slot, "scsi1")));
         Assert.True(File.Exists(Path.Combine(slot, "VirtualMachineDisks.ibc")));
+        // The slot that was there went aside as 002_dc0 and is gone after the run; the filter held.
+        Assert.False(File.Exists(Path.Combine(slot, "scsi0")) || File.Exists(Path.Combine(slot, "old")) || Directory.Exists(slot + "_dc0"));
         Assert.Equal("002", Paths.Ini(Path.Combine(dest, "100", "backupinfo.ibi"))["CONFIG"]["Last"]);
     }
 
@@ -116,6 +121,45 @@ public class BackupTests(Host host)
         Assert.Single(Of(lines, "DOWNOK"));
         Assert.Empty(Of(lines, "INFOSTATUS", "13"));
         Assert.Equal(qmMark, new FileInfo(Host.QmLog).Length);
+    }
+
+    [Fact]
+    public void AVolumeThatDdCannotReadFailsTheBackup()
+    {
+        const string volume = "/dev/pve/vm-101-disk-0";
+        string dest = Paths.TempDir();
+        using Agent agent = host.LoggedIn(out _);
+        UnixFileMode mode = File.GetUnixFileMode(volume);
+        File.SetUnixFileMode(volume, UnixFileMode.None);
+        try
+        {
+            Assert.Equal("13", (string?)agent.Reply(Bkvm(dest, vmid: "101", maxCopies: "1"))["errorcode"]);
+        }
+        finally
+        {
+            File.SetUnixFileMode(volume, mode);
+        }
+        Assert.False(Directory.Exists(Path.Combine(dest, "101", "001")));
+    }
+
+    [Fact]
+    public void RecordsTheUsedBytesOfADiskPastTwoGigabytes()
+    {
+        const long size = 3L << 30;
+        string dir = Directory.CreateDirectory("/var/lib/vz/images/190").FullName;
+        using (FileStream big = File.Create(Path.Combine(dir, "vm-190-disk-0.raw"))) big.SetLength(size);
+        File.WriteAllBytes(Path.Combine(dir, "vm-190-disk-1.raw"), new byte[4096]);
+        const string small = "local:190/vm-190-disk-1.raw,size=4K";
+        host.Api(HttpMethod.Post, "nodes/pve/qemu", new JsonObject { ["vmid"] = 190, ["name"] = "big01", ["scsi0"] = "local:190/vm-190-disk-0.raw,size=3G", ["scsi1"] = small });
+        string dest = Paths.TempDir();
+        using Agent agent = host.LoggedIn(out _);
+        JsonObject request = Bkvm(dest, vmid: "190", maxCopies: "1");
+        request["disks"] = new JsonArray(new JsonObject { ["info"] = small });
+
+        Assert.Equal("1", (string?)agent.Reply(request)["result"]);
+
+        JsonNode disks = JsonNode.Parse(File.ReadAllText(Path.Combine(dest, "190", "001", "VirtualMachineDisks.ibc")))!["Disks"]!;
+        Assert.Equal(size.ToString(), (string?)disks[0]!["Used"]);
     }
 
     [Fact]
@@ -144,6 +188,35 @@ public class BackupTests(Host host)
         Assert.Equal("1", (string?)agent.Reply(Bkvm(dest, maxCopies: "2"))["result"]);
         Assert.Equal("9", (string?)agent.Reply(Bkvm(dest, type: "I", maxCopies: "2"))["errorcode"]);
         Assert.Equal("9", (string?)agent.Reply(Bkvm(dest, maxCopies: "3"))["errorcode"]);
+        // A VM whose configuration the host does not give: a full run and an incremental one.
+        Assert.Equal("10", (string?)agent.Reply(Bkvm(dest, vmid: "999"))["errorcode"]);
+        Assert.False(Directory.Exists(Path.Combine(dest, "999", "001")));
+        string incremental = Directory.CreateDirectory(Path.Combine(Paths.TempDir(), "999")).FullName;
+        File.WriteAllText(Path.Combine(incremental, "backupinfo.ibi"), "[CONFIG]\r\nType=I\r\nMaxCopies=2\r\nLast=001\r\n");
+        Assert.Equal("10", (string?)agent.Reply(Bkvm(Path.GetDirectoryName(incremental)!, vmid: "999", type: "I"))["errorcode"]);
+    }
+
+    [Fact]
+    public void ASnapshotThatFailsPutsTheSlotBack()
+    {
+        string dest = Paths.TempDir();
+        string slot = Path.Combine(dest, "100", "001");
+        using Agent agent = host.LoggedIn(out _);
+        Assert.Equal("1", (string?)agent.Reply(Bkvm(dest, maxCopies: "1"))["result"]);
+        File.WriteAllText(Path.Combine(slot, "old"), "");
+        // The host already holds a snapshot under each name the program may pick in the next 30 s.
+        string[] taken = Enumerable.Range(-1, 32).Select(s => "ib-snapshot-" + DateTime.Now.AddSeconds(s).ToString("yyyy_MM_dd_HH_mm_ss")).ToArray();
+        foreach (string name in taken) host.Api(HttpMethod.Post, "nodes/pve/qemu/100/snapshot", new JsonObject { ["snapname"] = name });
+        try
+        {
+            Assert.Equal("11", (string?)agent.Reply(Bkvm(dest, maxCopies: "1", snapshot: "1"))["errorcode"]);
+        }
+        finally
+        {
+            foreach (string name in taken) host.Api(HttpMethod.Delete, "nodes/pve/qemu/100/snapshot/" + name);
+        }
+        Assert.True(File.Exists(Path.Combine(slot, "old")));
+        Assert.False(Directory.Exists(slot + "_dc0"));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -59,6 +60,29 @@ public sealed class Host : IDisposable
     }
 
     public static JsonObject State() => JsonNode.Parse(File.ReadAllText(StatePath))!.AsObject();
+
+    /// <summary>A request of the test's own to the host's API, as root@pam; returns the answer's data.</summary>
+    public JsonNode? Api(HttpMethod method, string path, JsonObject? body = null)
+    {
+        using HttpClient client = new(new HttpClientHandler { UseCookies = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+        {
+            BaseAddress = new Uri($"https://127.0.0.1:{Port}/api2/json/"),
+        };
+        JsonObject credentials = new() { ["username"] = "root@pam", ["password"] = "pve-secret" };
+        JsonNode ticket = Send(client, new HttpRequestMessage(HttpMethod.Post, "access/ticket"), credentials)!;
+        HttpRequestMessage request = new(method, path);
+        request.Headers.Add("Cookie", "PVEAuthCookie=" + ticket["ticket"]);
+        request.Headers.Add("CSRFPreventionToken", (string?)ticket["CSRFPreventionToken"]);
+        return Send(client, request, body);
+    }
+
+    static JsonNode? Send(HttpClient client, HttpRequestMessage request, JsonObject? body)
+    {
+        if (body != null) request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
+        HttpResponseMessage response = client.Send(request);
+        response.EnsureSuccessStatusCode();
+        return JsonNode.Parse(response.Content.ReadAsStream())!["data"];
+    }
 
     public void Dispose() => _process.Kill();
 }

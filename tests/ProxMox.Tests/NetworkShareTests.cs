@@ -20,9 +20,11 @@ public class NetworkShareTests(Host host)
         JsonObject reply = agent.Reply(BackupTests.Bkvm(dest, "101", maxCopies: "1"));
 
         Assert.Equal("1", (string?)reply["result"]);
-        string[] entries = Paths.Ini(log)["Log"].Values.ToArray();
+        List<string> entries = Paths.Ini(log)["Log"].Values.ToList();
         Assert.Contains("Logon user " + Host.SshUser, entries);
         Assert.Contains("Network authentication done correctly", entries);
+        // The destination is checked only once the logon may have opened it.
+        Assert.True(entries.IndexOf("Logon user " + Host.SshUser) < entries.FindIndex(e => e.StartsWith("Check if destination path")));
     }
 
     [Fact]
