@@ -418,7 +418,6 @@ namespace RalraVel
 				}
 				oJSON.EndArray();
 				oJSON.EndObject();
-				oJSON.Parse();
 				oJSON.Flush();
 				result = true;
 			}

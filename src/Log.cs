@@ -155,10 +155,12 @@ namespace RalraVel
 		/// <param name="msgWarning">messaggio di warning</param>
 		public void WriteWarning(string msgWarning)
 		{
-			// Unlike errors, the warning count is kept only in memory. Setting WithWarnings
-			// replaces any earlier result, including Failure, so whichever of WriteError or
-			// WriteWarning runs last decides Result.
-			this._Result = ProgramResult.WithWarnings;
+			// Unlike errors, the warning count is kept only in memory. WithWarnings never replaces
+			// an earlier Failure, so a failure stays visible whatever follows it.
+			if (this._Result != ProgramResult.Failure)
+			{
+				this._Result = ProgramResult.WithWarnings;
+			}
 			SetResult(_Result);
 			_NumWarning++;
 			WriteStatusInfo("Warnings", _NumWarning.ToString());
@@ -299,10 +301,8 @@ namespace RalraVel
 		/// </summary>
 		public void SetRunnng()
 		{
-			// This also writes an End time and sets Status to "F", the same as SetSuccess.
 			SetResult(ProgramResult.Running);
 			SetLastWrite();
-			SetEnd();
 		}
 
 		/// <summary>
@@ -324,8 +324,9 @@ namespace RalraVel
 		{
 			// Time is rounded to whole seconds, so a transfer under half a second writes nothing.
 			// The units use strict greater-than, so exactly 1024 bytes is still reported in bytes.
-			// All divisions are integer. For example, 3,221,225,472 bytes over 100 s gives
-			// 3,145,728 KB, 3072 MB and 3 GB; this is written as "3.00 GB" at "30.00 MB/s".
+			// Sizes are whole units and rates keep their fraction. For example, 3,221,225,472 bytes
+			// over 100 s gives 3,145,728 KB, 3072 MB and 3 GB; this is written as "3.00 GB" at
+			// "30.72 MB/s".
 			int tf = Convert.ToInt32(TotMillisec / 1000);
 			if (tf > 0)
 			{
@@ -348,10 +349,10 @@ namespace RalraVel
 					double Mb_sec = 0;
 
 					if (kbSended > 0)
-						kb_sec = kbSended / tf;
+						kb_sec = (double)kbSended / tf;
 
 					if (MbSended > 0)
-						Mb_sec = MbSended / tf;
+						Mb_sec = (double)MbSended / tf;
 
 					//lettura in hh:mm:ss
 					int sec = tf % 60;

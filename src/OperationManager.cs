@@ -184,17 +184,7 @@ namespace RalraVel
                     {
                         GlobalFuntions.WriteStatusInfo("HostVersion", GlobalVars.HostVersion);
 
-                        JSON jsonData = JSONManager.InitializeJSON(false);
-
-                        jsonData.StartObject();
-                        jsonData.PutName("data");
-                        jsonData.StartObject();
-                        jsonData.PutProperty("version", GlobalVars.HostVersion, 2);
-                        jsonData.EndObject();
-                        jsonData.EndObject();
-
-                        jsonData.Flush();
-                        dataForPlatform = jsonData.OutputData;
+                        dataForPlatform = PrepareVersionData(GlobalVars.HostVersion);
                     }
 
                     returnStr = JSONManager.PrepareDataToSend(Operation.DoLogin, null, null, null, null, dataForPlatform);
@@ -223,6 +213,26 @@ namespace RalraVel
         }
 
         /// <summary>
+        /// The data part of a version reply: {"data":{"version":...}}
+        /// </summary>
+        /// <param name="version">Version of ProxMox server</param>
+        /// <returns>The data to hand to PrepareDataToSend</returns>
+        private static String PrepareVersionData(String version)
+        {
+            JSON jsonData = JSONManager.InitializeJSON(false);
+
+            jsonData.StartObject();
+            jsonData.PutName("data");
+            jsonData.StartObject();
+            jsonData.PutProperty("version", version, 2);
+            jsonData.EndObject();
+            jsonData.EndObject();
+
+            jsonData.Flush();
+            return jsonData.OutputData;
+        }
+
+        /// <summary>
         /// Step to get version of ProxMox server
         /// </summary>
         /// <returns>Version of ProxMox server</returns>
@@ -230,8 +240,7 @@ namespace RalraVel
         {
             String returnStr = null;
 
-            // This status and the reply are tagged GetVMConf, not GETVerHost.
-            PipeManager.SendOperationStatus(Operation.GetVMConf, null, null, null, 3);
+            PipeManager.SendOperationStatus(Operation.GETVerHost, null, null, null, 3);
 
             GlobalFuntions.WriteLog("Try to get host version");
 
@@ -241,20 +250,20 @@ namespace RalraVel
 
                 if (version != null)
                 {
-                    returnStr = JSONManager.PrepareDataToSend(Operation.GetVMConf, null, null, null, null, version);
+                    returnStr = JSONManager.PrepareDataToSend(Operation.GETVerHost, null, null, null, null, PrepareVersionData(version));
                 }
                 else
                 {
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch server version");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCodes.OPFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, (int)ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GetVMConf, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -426,9 +435,9 @@ namespace RalraVel
                                                             if (tmpStr != "")
                                                             {
                                                                 // This parsing is done inline here, not through
-                                                                // GetVolumeStorageDiskInfo, so media=cdrom entries
-                                                                // are not filtered out and an ISO with a storage
-                                                                // prefix is listed as a disk.
+                                                                // GetVolumeStorageDiskInfo; the slots that can hold a
+                                                                // CD-ROM skip a "media=cdrom" entry as it does, so a
+                                                                // mounted ISO is not listed as a disk.
                                                                 string[] valueConf = tmpStr.Split(',')[0].Split(":");
 
                                                                 if (valueConf.Length > 1)
@@ -543,7 +552,7 @@ namespace RalraVel
                                                             if (conf.TryXPath("$.data.ide" + j))
                                                             {
                                                                 tmpStr = conf.XText;
-                                                                if (tmpStr != "")
+                                                                if (tmpStr != "" && !tmpStr.Split(',').Contains("media=cdrom"))
                                                                 {
                                                                     string[] valueConf = tmpStr.Split(',')[0].Split(":");
 
@@ -583,7 +592,7 @@ namespace RalraVel
                                                             if (conf.TryXPath("$.data.sata" + j))
                                                             {
                                                                 tmpStr = conf.XText;
-                                                                if (tmpStr != "")
+                                                                if (tmpStr != "" && !tmpStr.Split(',').Contains("media=cdrom"))
                                                                 {
                                                                     string[] valueConf = tmpStr.Split(',')[0].Split(":");
 
@@ -622,7 +631,7 @@ namespace RalraVel
                                                             if (conf.TryXPath("$.data.scsi" + j))
                                                             {
                                                                 tmpStr = conf.XText;
-                                                                if (tmpStr != "")
+                                                                if (tmpStr != "" && !tmpStr.Split(',').Contains("media=cdrom"))
                                                                 {
                                                                     string[] valueConf = tmpStr.Split(',')[0].Split(":");
 
@@ -851,7 +860,7 @@ namespace RalraVel
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVM, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -868,7 +877,6 @@ namespace RalraVel
 
             String returnStr = null;
 
-            // When not logged in, this method returns null without writing an error.
             if (ticket != null && apiClient != null)
             {
                 String nodename = null;
@@ -882,11 +890,14 @@ namespace RalraVel
                 {
                     String tmpnodestorage = apiClient.GetNodeStorage(ticket, nodename);
 
-                    // When the storage query returns null, the method returns null and no reply is
-                    // sent.
                     if(tmpnodestorage != null)
                     {
                         returnStr = JSONManager.PrepareDataToSend(Operation.GetLSNOST, nodename, null, null, null, tmpnodestorage);
+                    }
+                    else
+                    {
+                        GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch storage list for node " + nodename);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.OPFAILED, null);
                     }
 
                 }
@@ -895,6 +906,12 @@ namespace RalraVel
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing parameters");
                     returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.OPFAILED, null);
                 }
+            }
+            else
+            {
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
+
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -979,9 +996,9 @@ namespace RalraVel
             }
             else
             {
-                GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Not logined to server");
+                GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.OPFAILED, null);
+                result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.NOTLOGINED, null);
             }
 
             return result;
@@ -1392,9 +1409,9 @@ namespace RalraVel
                                     }
                                     else
                                     {
-                                        // The cached version is returned as a bare string, not
-                                        // wrapped by PrepareDataToSend as GetVersion does.
-                                        retStr = GlobalVars.HostVersion;
+                                        // The cached version goes out in the same reply as
+                                        // GetVersion's.
+                                        retStr = JSONManager.PrepareDataToSend(Operation.GETVerHost, null, null, null, null, PrepareVersionData(GlobalVars.HostVersion));
                                     }
                                     break;
                                 case Operation.GETLSNode:

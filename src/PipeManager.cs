@@ -42,6 +42,8 @@ namespace RalraVel
             }
             catch (Exception ex) 
             {
+                // Without a listening pipe there is nobody to serve: the program ends.
+                GlobalVars.Pipe = null;
                 if(GlobalVars.Debug)
                 {
                     Console.WriteLine($"SetUpPipe EX: {ex.Message}");
@@ -129,9 +131,9 @@ namespace RalraVel
             {
                 if(GlobalVars.Pipe.Connections.Count > 0)
                 {
-                    for (int cicle = 0; cicle < GlobalVars.Pipe.Connections.Count; cicle++)
+                    foreach (string connectionId in GlobalVars.Pipe.Connections)
                     {
-                        GlobalVars.Pipe.SendLine(GlobalVars.ConnectionId, lines);
+                        GlobalVars.Pipe.SendLine(connectionId, lines);
                     }
                 }                
             }

@@ -53,10 +53,11 @@ namespace RalraVel
 			// kept.
 			path = INIPath;
 			string dir = System.IO.Path.GetDirectoryName(path);
-			// GetDirectoryName returns null for a root path; then nothing is created.
+			// GetDirectoryName returns null for a root path and "" for a plain file name; then no
+			// folder is created.
 			if (dir != null)
 			{
-				if (!System.IO.Directory.Exists(dir))
+				if (dir != "" && !System.IO.Directory.Exists(dir))
 				{
 					System.IO.Directory.CreateDirectory(dir);
 				}
@@ -149,10 +150,19 @@ namespace RalraVel
 		/// <returns>restituisce il valore di lettura</returns>
 		public string IniReadValue(string Section, string Key,string defualt="")
 		{
-			Section = controlSpecialCharToRead(Section);
+			// The section is looked up as IniWriteValue stored it, with its special characters
+			// escaped.
+			Section = controlSpecialCharToWrite(Section);
 
-			StringBuilder temp = new StringBuilder(255);
-			GetPrivateProfileStringW(Section, Key, "", temp, 255, path);
+			int size = 255;
+			StringBuilder temp = new StringBuilder(size);
+			// A value that fills the buffer may have been cut short, so it is read again with a
+			// larger one.
+			while (GetPrivateProfileStringW(Section, Key, "", temp, size, path) >= size - 1)
+			{
+				size *= 2;
+				temp = new StringBuilder(size);
+			}
 			string result = temp.ToString();
 			if (result != "")
 			{

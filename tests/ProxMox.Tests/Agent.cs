@@ -13,11 +13,12 @@ public sealed class Agent : IDisposable
     readonly StreamWriter _writer;
     readonly BlockingCollection<string> _lines = new();
 
-    public Agent()
+    public Agent(string workingDirectory = "")
     {
         _process = Process.Start(new ProcessStartInfo("dotnet", Paths.Build("src", "ProxMox.dll"))
         {
             RedirectStandardOutput = true,
+            WorkingDirectory = workingDirectory,
         })!;
         _process.OutputDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();

@@ -18,8 +18,8 @@ public class HostTests(Host host)
         Assert.Equal(new[] { "0", "1" }, lines.Where(l => (string?)l["command"] == "INFOSTATUS").Select(l => (string?)l["status"]));
         Assert.Equal("1", (string?)lines[^1]["result"]);
         Assert.Equal("8.2.4", (string?)lines[^1]["data"]!["version"]);
-        agent.Send(new JsonObject { ["op"] = "GVerHost" });
-        Assert.Equal("8.2.4", agent.Next());
+        JsonObject version = agent.Reply(new JsonObject { ["op"] = "GVerHost" });
+        Assert.Equal(("GVerHost", "1", "8.2.4"), ((string?)version["op"], (string?)version["result"], (string?)version["data"]!["version"]));
     }
 
     [Fact]
@@ -87,8 +87,9 @@ public class HostTests(Host host)
         JsonObject reply = agent.Reply(new JsonObject { ["op"] = "GVM", ["node"] = "pve", ["vm"] = "101" });
 
         Assert.Equal("101", (string?)reply["vm"]);
-        JsonNode lvm = reply["data"]!["disks"]!.AsArray().Single(d => (string?)d!["disktype"] == "SCSI")!;
-        Assert.Equal("/dev/pve/vm-101-disk-0", (string?)lvm["path"]);
+        // The ISO mounted on ide2 (media=cdrom) is no disk.
+        JsonNode lvm = Assert.Single(reply["data"]!["disks"]!.AsArray())!;
+        Assert.Equal(("SCSI", "/dev/pve/vm-101-disk-0"), ((string?)lvm["disktype"], (string?)lvm["path"]));
         Assert.Null(agent.Next(1500));
     }
 

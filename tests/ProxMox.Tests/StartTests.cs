@@ -40,14 +40,16 @@ public class StartTests
     }
 
     [Fact]
-    public void EndsAfterAnsweringALineWithTerminate()
+    public void EndsAfterAnsweringALineWithTerminateLoggingToAPlainFileName()
     {
-        using Agent agent = new();
+        string dir = Paths.TempDir();
+        using Agent agent = new(dir);
 
-        agent.Send(new JsonObject { ["op"] = "GLSNode", ["terminate"] = "1", ["filelog"] = Path.Combine(Paths.TempDir(), "op.log") });
+        agent.Send(new JsonObject { ["op"] = "GLSNode", ["terminate"] = "1", ["filelog"] = "op.log" });
 
         Assert.Contains("\"errorcode\":\"2\"", agent.Next());
         Assert.True(agent.Exited());
+        Assert.Equal("Failure", Paths.Ini(Path.Combine(dir, "op.log"))["Status"]["Result"]);
     }
 
     [Fact]
@@ -57,6 +59,7 @@ public class StartTests
         using Agent agent = new();
         agent.Send(new JsonObject { ["op"] = "GLSNode", ["filelog"] = log });
         Assert.NotNull(agent.Next());
+        Assert.False(Paths.Ini(log)["Status"].ContainsKey("End"));
 
         agent.Disconnect();
 
