@@ -319,7 +319,7 @@ namespace RalraVel
                             DownloadOk = cmd.ExitStatus == 0;
                             if (!DownloadOk)
                             {
-                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) dd failed on disk {disk.info}: {cmd.Error}");
+                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) dd failed on {disk.path}: {cmd.Error}");
                             }
                         }
                         catch (Exception ex)
