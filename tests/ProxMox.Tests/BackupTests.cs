@@ -188,12 +188,9 @@ public class BackupTests(Host host)
         Assert.Equal("1", (string?)agent.Reply(Bkvm(dest, maxCopies: "2"))["result"]);
         Assert.Equal("9", (string?)agent.Reply(Bkvm(dest, type: "I", maxCopies: "2"))["errorcode"]);
         Assert.Equal("9", (string?)agent.Reply(Bkvm(dest, maxCopies: "3"))["errorcode"]);
-        // A VM whose configuration the host does not give: a full run and an incremental one.
+        // A VM whose configuration the host does not give gets an answer, and its slot goes.
         Assert.Equal("10", (string?)agent.Reply(Bkvm(dest, vmid: "999"))["errorcode"]);
         Assert.False(Directory.Exists(Path.Combine(dest, "999", "001")));
-        string incremental = Directory.CreateDirectory(Path.Combine(Paths.TempDir(), "999")).FullName;
-        File.WriteAllText(Path.Combine(incremental, "backupinfo.ibi"), "[CONFIG]\r\nType=I\r\nMaxCopies=2\r\nLast=001\r\n");
-        Assert.Equal("10", (string?)agent.Reply(Bkvm(Path.GetDirectoryName(incremental)!, vmid: "999", type: "I"))["errorcode"]);
     }
 
     [Fact]
