@@ -126,8 +126,8 @@ internal class BackupManager
                         }
                         else
                         {
-                            GlobalFuntions.WriteError(((int)ErrorCodes.CREATEPATHFILE).ToString(), "The existing backup is different from the requested one");
-                            ErrorCode = (int)ErrorCodes.CREATEPATHFILE;
+                            GlobalFuntions.WriteError(ErrorCodes.CREATEPATHFILE.ToString(), "The existing backup is different from the requested one");
+                            ErrorCode = ErrorCodes.CREATEPATHFILE;
                             terminated = false;
                         }
 
@@ -154,9 +154,9 @@ internal class BackupManager
                 }
             }
             catch (Exception ex) {
-                GlobalFuntions.WriteError(((int)ErrorCodes.CREATEPATHFILE).ToString(), "MakeBackupFiles EX: " + ex.Message);
+                GlobalFuntions.WriteError(ErrorCodes.CREATEPATHFILE.ToString(), "MakeBackupFiles EX: " + ex.Message);
 
-                ErrorCode = (int)ErrorCodes.CREATEPATHFILE;
+                ErrorCode = ErrorCodes.CREATEPATHFILE;
                 terminated = false;
                 // Clearing the path keeps the step below from combining a number onto a half-built
                 // value. terminated is false here anyway.
@@ -197,8 +197,8 @@ internal class BackupManager
             // This final check covers creation that fails without throwing an exception.
             if (!Directory.Exists(backupPath))
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.CREATEPATHFILE).ToString(), "Error during destination path creation");
-                ErrorCode = (int)ErrorCodes.CREATEPATHFILE;
+                GlobalFuntions.WriteError(ErrorCodes.CREATEPATHFILE.ToString(), "Error during destination path creation");
+                ErrorCode = ErrorCodes.CREATEPATHFILE;
                 terminated = false;
             }
         }
@@ -226,12 +226,12 @@ internal class BackupManager
                 // The -1 check catches a missing copy limit, because the field starts at -1.
                 if (this._DestinationRootPath == null || this._Vmid == null || this._Node == null || this._backupType == null || this._MaxCopies == -1)
                 {
-                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.PARAMNOTCORRECT);
-                    GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Invalid backup parameters");
+                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.PARAMNOTCORRECT);
+                    GlobalFuntions.WriteError(ErrorCodes.PARAMNOTCORRECT.ToString(), "Invalid backup parameters");
                 }
                 else
                 {
-                    PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.CHECKDESTPATH);
+                    PipeManager.SendOperationStatus(Operation.BKVM, status: InfoStatusCodes.CHECKDESTPATH);
                     // Impersonation comes first because a network share may be unreadable until it
                     // succeeds. The handle is kept in a field so it can be disposed after the copy.
                     _objImp = NetworkUtility.getNetworkImpersonationRights(_DestinationRootPath, this._ImperonationUsername, this._ImperonationPassword, this._NetWorkUsername, this._NetWorkPassword, out int impersonationError);
@@ -242,15 +242,15 @@ internal class BackupManager
                     }
                     else if (!System.IO.Path.Exists(this._DestinationRootPath))
                     {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DESTPATHNOTEXIST);
-                        GlobalFuntions.WriteError(((int)ErrorCodes.DESTPATHNOTEXIST).ToString(), "Backup path doesn't exists");
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DESTPATHNOTEXIST);
+                        GlobalFuntions.WriteError(ErrorCodes.DESTPATHNOTEXIST.ToString(), "Backup path doesn't exists");
                     }
                     else
                     {
                         responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
                         if (responseJSON == null)
                         {
-                            PipeManager.SendOperationStatus(Operation.BKVM, status: (int)InfoStatusCodes.MAKEDESTPATH);
+                            PipeManager.SendOperationStatus(Operation.BKVM, status: InfoStatusCodes.MAKEDESTPATH);
                             GlobalFuntions.WriteLog("Making destination path ");
                             int tmpError=0;
                             if (!MakeBackupFiles(out backupPath, out _disasterCopyPath, out BackupConfigFile, out tmpError))
@@ -265,7 +265,7 @@ internal class BackupManager
                                 // rotation cycle starts from a complete backup.
                                 if (this._backupCount == 1)
                                 {
-                                    PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,(int)InfoStatusCodes.STARTFULLBACKUP);
+                                    PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,InfoStatusCodes.STARTFULLBACKUP);
                                     GlobalFuntions.WriteLog("Try to Make full backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
                                     FullBackup operation = new FullBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
                                     responseJSON = operation.MakeBackup(backupPath);
@@ -277,7 +277,7 @@ internal class BackupManager
                                     Directory.CreateDirectory(backupPath);
                                     if (this._backupType == BackupTypes.Full)
                                     {
-                                        PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,(int)InfoStatusCodes.STARTFULLBACKUP);
+                                        PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, null,InfoStatusCodes.STARTFULLBACKUP);
                                         GlobalFuntions.WriteLog("Try to Make full backup of " + this._Node + "/" + this._Vmid + " to " + this._DestinationRootPath);
                                         FullBackup operation = new FullBackup(this._backupCount, this._apiClient, this._ticket, this._sshClient, this._Node, this._Vmid, this._lsdisks, BackupConfigFile, this._DestinationRootPath, this._disasterCopyPath, this._makesnapshot);
                                         responseJSON = operation.MakeBackup(backupPath);

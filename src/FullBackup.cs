@@ -56,13 +56,13 @@ internal class FullBackup
         String responseJSON = null;
         bool lOperationTerminated = false;
         string vmName =this._Vmid.ToString();
-        PipeManager.SendOperationStatus(Operation.BKVM, this._Node,  this._Vmid, status: (int)InfoStatusCodes.LOADVMCONF);
+        PipeManager.SendOperationStatus(Operation.BKVM, this._Node,  this._Vmid, status: InfoStatusCodes.LOADVMCONF);
         GlobalFuntions.WriteLog("Loading virtual machine configuration ");
         string vmConfig = VirtualMacineOperations.GetVirtualMachineConfig(this._Node,this. _Vmid, this. _apiClient, this._ticket);
         string vmStatus = VirtualMacineOperations.GetVirtualMachineStatus(this._Node, this._Vmid, this._apiClient, this._ticket);
         if (vmConfig != null)
         {
-            PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: (int)InfoStatusCodes.CHECKVMDISKS);
+            PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: InfoStatusCodes.CHECKVMDISKS);
             GlobalFuntions.WriteLog("Checking virtual machine disks ");
             List<VirtualMachieDisk> vmdisks = OperationManager.GetVMDisks(this._Node,  this._Vmid, this._apiClient,  this._ticket);
 
@@ -81,15 +81,15 @@ internal class FullBackup
                 int lFileCopied = 0;
                 string lSnaphostName = null;
                 GlobalFuntions.WriteLog("Downloading virtual machine configuration file ");
-                PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: (int)InfoStatusCodes.DOWNLOADVMCONF);
+                PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: InfoStatusCodes.DOWNLOADVMCONF);
 
                 responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
                 if (responseJSON == null)
                 {
                     if (VirtualMacineOperations.SaveVirtualMachineConfig(this._Node, this._Vmid, this._apiClient, this._ticket, destinationPath) == null)
                     {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
-                        GlobalFuntions.WriteError(((int)ErrorCodes.DOWNVMCONF).ToString(), "Error during the download virtual machine configuration file");
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
+                        GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the download virtual machine configuration file");
 
                     }
                     else
@@ -105,7 +105,7 @@ internal class FullBackup
                         if (_makesnapshot)
                         {
                             GlobalFuntions.WriteLog("Creating virtual machine snapshot ");
-                            PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: (int)InfoStatusCodes.CREATEVMSNAPSHOT);
+                            PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: InfoStatusCodes.CREATEVMSNAPSHOT);
                             int warning=-1;
                             lSnaphostName = VirtualMacineOperations.MakeSnapShot(this._Node, this._Vmid, OsType, lisIS_LCVM, this._apiClient, this._sshClient, this._ticket,ref warning);
                             if (warning>-1)
@@ -118,8 +118,8 @@ internal class FullBackup
                         // tried; otherwise lSnaphostName is expected to be null.
                         if (lSnaphostName == null && _makesnapshot)
                         {
-                            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.CREATEVMSNAPSHOT);
-                            GlobalFuntions.WriteError(((int)ErrorCodes.CREATEVMSNAPSHOT).ToString(), "Error during the creation of snapshot");
+                            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.CREATEVMSNAPSHOT);
+                            GlobalFuntions.WriteError(ErrorCodes.CREATEVMSNAPSHOT.ToString(), "Error during the creation of snapshot");
 
                         }
                         else
@@ -134,7 +134,7 @@ internal class FullBackup
                                     double lDownLoadTime = 0;
 
                                     GlobalFuntions.WriteLog("Starting downloading disk");
-                                    PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, d.path, status: (int)InfoStatusCodes.STARTDOWNLOADDISK);
+                                    PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, d.path, status: InfoStatusCodes.STARTDOWNLOADDISK);
 
                                     DateTime lTimeBegin = DateTime.Now;
                                     string destinationFile = Path.Combine(destinationPath, d.name);
@@ -158,8 +158,8 @@ internal class FullBackup
                                     // saved.
                                     if (!JSONManager.SaveDiskConfiguration(Path.Combine(destinationPath, GlobalConstants.VirtaulMachineDisksFileName), vmdisks))
                                     {
-                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.SAVECONFIGURATIONDISK);
-                                        GlobalFuntions.WriteError(((int)ErrorCodes.SAVECONFIGURATIONDISK).ToString(), "Error during save disk configuration file");
+                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.SAVECONFIGURATIONDISK);
+                                        GlobalFuntions.WriteError(ErrorCodes.SAVECONFIGURATIONDISK.ToString(), "Error during save disk configuration file");
 
                                         lOperationTerminated = false;
                                     }
@@ -185,8 +185,8 @@ internal class FullBackup
 
                                 if (!JSONManager.SaveDiskConfiguration(Path.Combine(destinationPath, GlobalConstants.VirtaulMachineDisksFileName), vmdisks))
                                 {
-                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.SAVECONFIGURATIONDISK);
-                                    GlobalFuntions.WriteError(((int)ErrorCodes.SAVECONFIGURATIONDISK).ToString(), "Error during save disk configuration file");
+                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.SAVECONFIGURATIONDISK);
+                                    GlobalFuntions.WriteError(ErrorCodes.SAVECONFIGURATIONDISK.ToString(), "Error during save disk configuration file");
 
                                     lOperationTerminated = false;
                                 }
@@ -198,7 +198,7 @@ internal class FullBackup
                                 GlobalFuntions.WriteLog("Removing snapshot");
                                 if (!VirtualMacineOperations.RemoveSnapShot(this._Node, this._Vmid, lSnaphostName, this._apiClient, this._ticket))
                                 {
-                                    AddWarning((int)WarningCodes.SNAPSHOTNOTREMOVED);
+                                    AddWarning(WarningCodes.SNAPSHOTNOTREMOVED);
                                     GlobalFuntions.WriteWarning("Error during the removal of the snapshot. Backup not compromised");
                                 }
                             }
@@ -235,8 +235,8 @@ internal class FullBackup
                             {
                                 if (responseJSON == null)
                                 {
-                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNLOADDISK);
-                                    GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), "Error during the download of the disk");
+                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNLOADDISK);
+                                    GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), "Error during the download of the disk");
                                 }
                             }
                         }
@@ -245,15 +245,15 @@ internal class FullBackup
             }
             else
             {
-                responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.NODISKTODOWNLOAD);
-                GlobalFuntions.WriteError(((int)ErrorCodes.NODISKTODOWNLOAD).ToString(), "No disk to download");
+                responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.NODISKTODOWNLOAD);
+                GlobalFuntions.WriteError(ErrorCodes.NODISKTODOWNLOAD.ToString(), "No disk to download");
 
             }
         }
         else
         {
-            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
-            GlobalFuntions.WriteError(((int)ErrorCodes.DOWNVMCONF).ToString(), "Error during the load of virtual machine configuration");
+            responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
+            GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the load of virtual machine configuration");
         }
         _stopwatch.Stop();
         // On any failure (configuration, snapshot, disk or abort) the partial folder is deleted

@@ -29,7 +29,7 @@ public class FullRestore
         {
             if (!File.Exists(Path.Combine(this._RestoreRootPath, d.name)))
             {
-                result = (int)ErrorCodes.NODISKFILE;
+                result = ErrorCodes.NODISKFILE;
                 break;
             }
         }
@@ -58,12 +58,12 @@ public class FullRestore
 
             this._RestoreVMConfiFilePath = Path.Combine(this._RestoreRootPath, GlobalConstants.VirtaulMachineConfigFileName);
 
-            PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)InfoStatusCodes.CHECKVMFILE);
+            PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: InfoStatusCodes.CHECKVMFILE);
 
             int? checkDiskResult = CheckDisks();
             if (checkDiskResult == null)
             {
-                PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: (int)InfoStatusCodes.CHECKVMDISKS);
+                PipeManager.SendOperationStatus(Operation.REVM, this._Node, null, status: InfoStatusCodes.CHECKVMDISKS);
                 responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
                 if (responseJSON == null)
                 {
@@ -135,8 +135,8 @@ public class FullRestore
                                         hAPIMessage = hAPIMessage + lConfig;
                                         if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.ADDINGDISK);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.ADDINGDISK).ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.ADDINGDISK);
+                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + hResponseJSON);
                                             break;
                                         }
                                     }
@@ -144,8 +144,8 @@ public class FullRestore
                                     {
                                         // A null volume reply falls through to the else branch
                                         // further down, which logs and sets the same error again.
-                                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error Creating volume disk [LVM]");
-                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
+                                        GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), "Error Creating volume disk [LVM]");
+                                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.UPLOADDISK);
                                     }
                                 }
                                 else
@@ -162,7 +162,7 @@ public class FullRestore
                                 if (hAPIMessage != null)
                                 {
                                     GlobalFuntions.WriteLog("Starting uploading disk " + d.info + " to " + lRestoreDiskPath);
-                                    PipeManager.SendOperationStatus(Operation.REVM, this._Node, newVMId.ToString(), lRestoreDiskPath, status: (int)InfoStatusCodes.STARTUPDISK);
+                                    PipeManager.SendOperationStatus(Operation.REVM, this._Node, newVMId.ToString(), lRestoreDiskPath, status: InfoStatusCodes.STARTUPDISK);
                                     if (!this._sshClient.UploadFile(this._Node, newVMId, lSourcefile, lRestoreDiskPath, lRestoreStorage, ref lfileBytes, ref lUploadTime))
                                     {
                                         // A failed upload is reported as an abort when the user
@@ -170,8 +170,8 @@ public class FullRestore
                                         responseJSON = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
                                         if (responseJSON == null)
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error during uploading disk");
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.UPLOADDISK);
+                                            GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), "Error during uploading disk");
                                         }
 
                                     }
@@ -184,8 +184,8 @@ public class FullRestore
                                             // It runs only when the upload left no reply set.
                                             if (!this._sshClient.WriteRAWToLVM(this._Node, newVMId, lRestoreDiskPath, d.NewDiskName, lfileBytes, "pve"))
                                             {
-                                                responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
-                                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error during dd disk");
+                                                responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.UPLOADDISK);
+                                                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), "Error during dd disk");
                                             }
                                         }
                                     }
@@ -208,8 +208,8 @@ public class FullRestore
                                         GlobalFuntions.WriteLog("Adding disk " + hAPIMessage + " to " + newVMId.ToString() + " VM");
                                         if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
                                         {
-                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.ADDINGDISK);
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.ADDINGDISK).ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.ADDINGDISK);
+                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + hResponseJSON);
                                             break;
                                         }
                                     }
@@ -219,8 +219,8 @@ public class FullRestore
                                 }
                                 else
                                 {
-                                    GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Error Creating volume disk [LVM]");
-                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.UPLOADDISK);
+                                    GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), "Error Creating volume disk [LVM]");
+                                    responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.UPLOADDISK);
                                 }
                             }
                             // The first error stops the loop. The new machine and any disks
@@ -241,8 +241,8 @@ public class FullRestore
                     }
                     else
                     {
-                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.CREATEVM);
-                        GlobalFuntions.WriteError(((int)ErrorCodes.CREATEVM).ToString(), "Error during creation of vritual machine");
+                        responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.CREATEVM);
+                        GlobalFuntions.WriteError(ErrorCodes.CREATEVM.ToString(), "Error during creation of vritual machine");
                     }
                 }
             }
@@ -255,8 +255,8 @@ public class FullRestore
         }
         else
         {
-            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.NODISKS);
-            GlobalFuntions.WriteError(((int)ErrorCodes.NODISKS).ToString(), "Virtual Machine not have disk to restore");
+            responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.NODISKS);
+            GlobalFuntions.WriteError(ErrorCodes.NODISKS.ToString(), "Virtual Machine not have disk to restore");
         }
         return responseJSON;
     }

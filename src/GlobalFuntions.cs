@@ -39,7 +39,7 @@ namespace RalraVel
             catch (Exception e)
             {
                 ErrCode = 22; //Error writing to destination
-                GlobalFuntions.WriteError(((int)ErrCode).ToString(), "Error writing test file " + pathTofile + " :" + e.Message);
+                GlobalFuntions.WriteError(ErrCode.ToString(), "Error writing test file " + pathTofile + " :" + e.Message);
             }
 
             return ErrCode;

@@ -68,12 +68,12 @@ namespace RalraVel
             // Stays the id text unless the configuration supplies a name through the ref argument
             // below.
             string vmName = _Vmid.ToString();
-            PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.LOADVMCONF, null, null, null);
+            PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.LOADVMCONF, null, null, null);
             GlobalFuntions.WriteLog("Loading virtual machine configuration ");
             string vmconfigfile = VirtualMacineOperations.GetVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket);
             if (vmconfigfile != null)
             {
-                PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.CHECKVMDISKS, null, null, null);
+                PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.CHECKVMDISKS, null, null, null);
                 GlobalFuntions.WriteLog("Checking virtual machine disks ");
                 List<VirtualMachieDisk> disks = OperationManager.GetVMDisks(_Node, _Vmid, _apiClient, _ticket);
                 if (disks != null)
@@ -87,7 +87,7 @@ namespace RalraVel
                     int numDownloadedDisk = 0;
                     string SnapShotName = null;
                     GlobalFuntions.WriteLog("Downloading virtual machine configuration file ");
-                    PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.DOWNLOADVMCONF, null, null, null);
+                    PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.DOWNLOADVMCONF, null, null, null);
                     // A non-null result means the user aborted; every later step is skipped and
                     // that result is returned as is.
                     RetJson = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
@@ -97,15 +97,15 @@ namespace RalraVel
                         string cfg = VirtualMacineOperations.SaveVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket, destinationPath);
                         if (cfg == null)
                         {
-                            RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
-                            GlobalFuntions.WriteError(((int)(ErrorCodes.DOWNVMCONF)).ToString(), "Error during the download virtual machine configuration file");
+                            RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
+                            GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the download virtual machine configuration file");
                         }
                         else
                         {
                             if (_makesnapshot)
                             {
                                 GlobalFuntions.WriteLog("Creating virtual machine snapshot ");
-                                PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.CREATEVMSNAPSHOT, null, null, null);
+                                PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.CREATEVMSNAPSHOT, null, null, null);
                                 int warningcode = -1;
                                 // warningcode stays -1 unless freeze, thaw, suspend or resume
                                 // fails. Only the last failure set survives, so one warning is
@@ -120,8 +120,8 @@ namespace RalraVel
                             // read straight from the running machine.
                             if (SnapShotName == null && _makesnapshot == true)
                             {
-                                RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.CREATEVMSNAPSHOT);
-                                GlobalFuntions.WriteError(((int)(ErrorCodes.CREATEVMSNAPSHOT)).ToString(), "Error during the creation of snapshot");
+                                RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.CREATEVMSNAPSHOT);
+                                GlobalFuntions.WriteError(ErrorCodes.CREATEVMSNAPSHOT.ToString(), "Error during the creation of snapshot");
                             }
                             else
                             {
@@ -134,7 +134,7 @@ namespace RalraVel
                                         long bytesdownloaded = 0;
                                         double percentuploaded = 0;
                                         GlobalFuntions.WriteLog("Starting downloading disk");
-                                        PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, disk.path, (int)InfoStatusCodes.STARTDOWNLOADDISK, null, null, null);
+                                        PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, disk.path, InfoStatusCodes.STARTDOWNLOADDISK, null, null, null);
                                         // DownloadOKDisk is only assigned inside the filter. If no
                                         // disk matches, it stays false and the run ends as an
                                         // incomplete backup.
@@ -166,8 +166,8 @@ namespace RalraVel
                                         // disk the machine had.
                                         if (!JSONManager.SaveDiskConfiguration(Path.Combine(destinationPath, GlobalConstants.VirtaulMachineDisksFileName), disks))
                                         {
-                                            RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.SAVECONFIGURATIONDISK);
-                                            GlobalFuntions.WriteError(((int)(ErrorCodes.SAVECONFIGURATIONDISK)).ToString(), "Error during save disk configuration file");
+                                            RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.SAVECONFIGURATIONDISK);
+                                            GlobalFuntions.WriteError(ErrorCodes.SAVECONFIGURATIONDISK.ToString(), "Error during save disk configuration file");
                                             DownloadOKDisk = false;
                                         }
                                     }
@@ -178,11 +178,11 @@ namespace RalraVel
                                 if (SnapShotName != null)
                                 {
                                     GlobalFuntions.WriteLog("Removing snapshot");
-                                    PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, (int)InfoStatusCodes.REMOVESNAPSHOT, null, null, null);
+                                    PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.REMOVESNAPSHOT, null, null, null);
                                     bool RetRemoveSnap = VirtualMacineOperations.RemoveSnapShot(_Node, _Vmid, SnapShotName, _apiClient, _ticket);
                                     if (!RetRemoveSnap)
                                     {
-                                        AddWarning((int)WarningCodes.SNAPSHOTNOTREMOVED);
+                                        AddWarning(WarningCodes.SNAPSHOTNOTREMOVED);
                                         GlobalFuntions.WriteWarning("Error during the removal of the snapshot. Backup not compromised");
                                     }
                                 }
@@ -216,8 +216,8 @@ namespace RalraVel
                                 {
                                     if (RetJson == null)
                                     {
-                                        RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNLOADDISK);
-                                        GlobalFuntions.WriteError(((int)(ErrorCodes.DOWNLOADDISK)).ToString(), "Error during the download of the disk");
+                                        RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNLOADDISK);
+                                        GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), "Error during the download of the disk");
                                     }
                                 }
                             }
@@ -226,14 +226,14 @@ namespace RalraVel
                 }
                 else
                 {
-                    RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.NODISKTODOWNLOAD);
-                    GlobalFuntions.WriteError(((int)(ErrorCodes.NODISKTODOWNLOAD)).ToString(), "No disk to download");
+                    RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.NODISKTODOWNLOAD);
+                    GlobalFuntions.WriteError(ErrorCodes.NODISKTODOWNLOAD.ToString(), "No disk to download");
                 }
             }
             else
             {
-                RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.DOWNVMCONF);
-                GlobalFuntions.WriteError(((int)(ErrorCodes.DOWNVMCONF)).ToString(), "Error during the load of virtual machine configuration");
+                RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
+                GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the load of virtual machine configuration");
             }
             _stopwatch.Stop();
             // On any failure (configuration, snapshot, disk or abort), the partial destination is

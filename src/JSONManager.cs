@@ -337,8 +337,8 @@ namespace RalraVel
 				if(progress != null)
 				{
 					// The "0" format rounds to a whole number, so 42.6 is sent as "43".
-					float value = (float)(double)progress;
-					oJSON.PutProperty("progress", ((float)value).ToString("0"), (int)JSONQuoteTypes.jqtNone);
+					float value = (float)progress.Value;
+					oJSON.PutProperty("progress", value.ToString("0"), (int)JSONQuoteTypes.jqtNone);
 				}
 				// Sent under the key "bytesended"; the client matches this spelling.
 				if(ByteSended != null)

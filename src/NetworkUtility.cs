@@ -96,7 +96,7 @@ namespace RalraVel
                 catch (System.Security.SecurityException ex)
                 {
                     ErrorCode = 21; //Network login error
-                    GlobalFuntions.WriteError(((int)ErrorCode).ToString(), "Error in impersonation of user " + impUserName + ": " + ex.Message);
+                    GlobalFuntions.WriteError(ErrorCode.ToString(), "Error in impersonation of user " + impUserName + ": " + ex.Message);
                 }
             }
 
@@ -115,7 +115,7 @@ namespace RalraVel
                 if (nResult != 0)
                 {
                     ErrorCode = 21; //Network login error
-                    GlobalFuntions.WriteError(((int)ErrorCode).ToString(), "Error in network authentication to " + myNetResource.lpRemoteName+ ": " + nResult.ToString());
+                    GlobalFuntions.WriteError(ErrorCode.ToString(), "Error in network authentication to " + myNetResource.lpRemoteName+ ": " + nResult.ToString());
                 }
                 else
                 {

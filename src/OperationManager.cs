@@ -193,20 +193,20 @@ namespace RalraVel
                 {
                     GlobalFuntions.WriteError(ErrorCodes.LOGINERR.ToString(), error);
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.LOGINERR, errorCode);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, ErrorCodes.LOGINERR, errorCode);
                 }
                 else
                 {
                     GlobalFuntions.WriteError(ErrorCodes.LOGINERR.ToString(), "Failed to login");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.LOGINERR, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, ErrorCodes.LOGINERR, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOLOGINPAR.ToString(), "Missing login credential(s)");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, (int)ErrorCodes.NOLOGINPAR, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.DoLogin, ErrorCodes.NOLOGINPAR, null);
             }
 
             return returnStr;
@@ -256,14 +256,14 @@ namespace RalraVel
                 {
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch server version");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, (int)ErrorCodes.OPFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETVerHost, ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -297,14 +297,14 @@ namespace RalraVel
                 {
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch node list");
 
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCodes.OPFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSNode, ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -735,12 +735,12 @@ namespace RalraVel
                     {
                         GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch VM list for node " + nodename);
 
-                        returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.OPFAILED, null);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, ErrorCodes.OPFAILED, null);
                     }
                 }
                 else
                 {
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.OPFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, ErrorCodes.OPFAILED, null);
 
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing parameters");
 
@@ -750,7 +750,7 @@ namespace RalraVel
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GETLSVMDET, ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -852,7 +852,7 @@ namespace RalraVel
                     {
                         GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing backup parameters");
 
-                        returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.OPFAILED, null);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.OPFAILED, null);
                     }
                 }
             }
@@ -860,7 +860,7 @@ namespace RalraVel
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -897,21 +897,21 @@ namespace RalraVel
                     else
                     {
                         GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Failed to fetch storage list for node " + nodename);
-                        returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.OPFAILED, null);
+                        returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, ErrorCodes.OPFAILED, null);
                     }
 
                 }
                 else
                 {
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing parameters");
-                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.OPFAILED, null);
+                    returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, (int)ErrorCodes.NOTLOGINED, null);
+                returnStr = JSONManager.PrepareErrorToSend(Operation.GetLSNOST, ErrorCodes.NOTLOGINED, null);
             }
 
             return returnStr;
@@ -991,14 +991,14 @@ namespace RalraVel
                 else
                 {
                     GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Missing restore parameters");
-                    result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.OPFAILED, null);
+                    result = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.OPFAILED, null);
                 }
             }
             else
             {
                 GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to server");
 
-                result = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.NOTLOGINED, null);
+                result = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.NOTLOGINED, null);
             }
 
             return result;
@@ -1365,7 +1365,7 @@ namespace RalraVel
                     GlobalFuntions.WriteError(ErrorCodes.NOOP.ToString(), "No operation set");
                     // An empty operation name is used for the error because there is no op to
                     // report.
-                    retStr = JSONManager.PrepareErrorToSend("", (int)ErrorCodes.NOOP, null);
+                    retStr = JSONManager.PrepareErrorToSend("", ErrorCodes.NOOP, null);
                 }
                 else
                 {
@@ -1379,7 +1379,7 @@ namespace RalraVel
                     {
                         GlobalFuntions.WriteError(ErrorCodes.NOTLOGINED.ToString(), "Not logined to host");
 
-                        retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCodes.NOTLOGINED, null);
+                        retStr = JSONManager.PrepareErrorToSend(op, ErrorCodes.NOTLOGINED, null);
                     }
                     else
                     {
@@ -1445,7 +1445,7 @@ namespace RalraVel
 
                                 default:
                                     GlobalFuntions.WriteError(ErrorCodes.UNKNOWOPERATION.ToString(), "Unknow oepration");
-                                    retStr = JSONManager.PrepareErrorToSend(op, (int)ErrorCodes.UNKNOWOPERATION, null);
+                                    retStr = JSONManager.PrepareErrorToSend(op, ErrorCodes.UNKNOWOPERATION, null);
                                     break;
                             }
 

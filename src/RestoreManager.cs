@@ -66,8 +66,8 @@ namespace RalraVel
             {
                 if (_Node == null || _VmRestoreName == null || _RestoreType == null || _RestoreRootPath == null)
                 {
-                    GlobalFuntions.WriteError(((int)ErrorCodes.PARAMNOTCORRECT).ToString(), "Missing restore parameters");
-                    sResult = JSONManager.PrepareErrorToSend(Operation.REVM, (int)ErrorCodes.PARAMNOTCORRECT);
+                    GlobalFuntions.WriteError(ErrorCodes.PARAMNOTCORRECT.ToString(), "Missing restore parameters");
+                    sResult = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.PARAMNOTCORRECT);
                 }else
                 {
                     //Controllo integrità

@@ -144,7 +144,7 @@ namespace RalraVel
                 // An abort closes the output stream, so the download throws; only other failures are errors.
                 if (aborted == null)
                 {
-                    GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                    GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                 }
                 DownloadOk = false;
             }
@@ -222,7 +222,7 @@ namespace RalraVel
                     {
                         if (aborted == null)
                         {
-                            GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                            GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                         }
                         isDownloaded = false;
                     }
@@ -231,7 +231,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                 isDownloaded = false;
             }
             return isDownloaded;
@@ -319,14 +319,14 @@ namespace RalraVel
                             DownloadOk = cmd.ExitStatus == 0;
                             if (!DownloadOk)
                             {
-                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) dd failed on {disk.path}: {cmd.Error}");
+                                GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"(download disk) dd failed on {disk.path}: {cmd.Error}");
                             }
                         }
                         catch (Exception ex)
                         {
                             if (aborted == null)
                             {
-                                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) Error during the downwloading disk {disk.info} EX {ex.Message}");
+                                GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"(download disk) Error during the downwloading disk {disk.info} EX {ex.Message}");
                             }
                         }
                         ssh.Disconnect();
@@ -337,7 +337,7 @@ namespace RalraVel
 
                     if (aborted == null)
                     {
-                        GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"(download disk) Error during the SSH connection EX {ex.Message}");
+                        GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"(download disk) Error during the SSH connection EX {ex.Message}");
                     }
                 }
             }
@@ -388,7 +388,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.DOWNLOADDISK).ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.DOWNLOADDISK.ToString(), $"Error during the downwloading disk {disk.info} (SCP) EX {ex.Message}");
                 DownloadOk = false;
             }
             return DownloadOk;
@@ -468,7 +468,7 @@ namespace RalraVel
 
                             if (ControlAbort == null)
                             {
-                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
+                                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
                             }
                             uploadOk = false;
                         }
@@ -483,14 +483,14 @@ namespace RalraVel
                     }
                     else
                     {
-                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file : error creating directory {PathToCreate} )");
+                        GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Upload file : error creating directory {PathToCreate} )");
                         uploadOk = false;
                     }
                 }
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Upload file {localPath} to {remotePath} EX : {ex.Message}");
                 uploadOk = false;
             }
             return uploadOk;
@@ -563,7 +563,7 @@ namespace RalraVel
                                         }
                                         else
                                         {
-                                            GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload to LVM error read byte oversize");
+                                            GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Upload to LVM error read byte oversize");
                                             break;
                                         }
                                         ControlAbort = GlobalFuntions.ControlIfAbortedByUser(Operation.REVM);
@@ -595,7 +595,7 @@ namespace RalraVel
                     }
                     catch (Exception ex)
                     {
-                        GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), "Upload to LVM error: " + ex.Message);
+                        GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), "Upload to LVM error: " + ex.Message);
                         uploadOk = false;
                     }
                 }
@@ -661,7 +661,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Upload error from {localPath} to {remotePath}: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Upload error from {localPath} to {remotePath}: {ex.Message}");
             }
             return uploadOk;
         }
@@ -687,7 +687,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW EX: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Error during write RAW EX: {ex.Message}");
             }
             return result;
         }
@@ -746,7 +746,7 @@ namespace RalraVel
                             // removed below and the method returns false.
                             if (line.Contains("dd:") && line.Contains("No such file"))
                             {
-                                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW: {line}");
+                                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Error during write RAW: {line}");
                                 break;
                             }
                         }
@@ -758,7 +758,7 @@ namespace RalraVel
             catch (Exception ex)
             {
                 result = false;
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Error during write RAW EX: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Error during write RAW EX: {ex.Message}");
             }
             return result;
         }
@@ -801,7 +801,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"Make dir {remotePath} EX {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"Make dir {remotePath} EX {ex.Message}");
             }
             return result;
         }
@@ -846,7 +846,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFreezeCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"SendFreezeCMD EX: {ex.Message}");
             }
             return result;
         }
@@ -887,7 +887,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFreezeCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"SendFreezeCMD EX: {ex.Message}");
             }
             return result;
         }
@@ -927,7 +927,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)ErrorCodes.UPLOADDISK).ToString(), $"SendFrezeThawCMD EX: {ex.Message}");
+                GlobalFuntions.WriteError(ErrorCodes.UPLOADDISK.ToString(), $"SendFrezeThawCMD EX: {ex.Message}");
             }
             return result;
         }

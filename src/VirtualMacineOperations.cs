@@ -26,11 +26,11 @@ namespace RalraVel
             if(agentInstalled == true)
             {
                 GlobalFuntions.WriteLog("Send Freeze CMD");
-                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.FREEZE, null, null, null);
+                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
                 bool resfreeze = sshclient.SendFreezeCMD(vmid);
                 if (resfreeze == false)
                 {
-                    warningcode = (int)WarningCodes.NOVMFREEZE;
+                    warningcode = WarningCodes.NOVMFREEZE;
                 }
                 else
                 {
@@ -39,13 +39,13 @@ namespace RalraVel
             }
             else
             {
-                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.FREEZE, null, null, null);
+                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
                 GlobalFuntions.WriteLog("Suspend Virtual Machine");
                 bool resfreeze = sshclient.SendSuspendResume(vmid, false);
                 if (resfreeze == false)
                 {
-                    PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.FREEZE, null, null, null);
-                    warningcode = (int)WarningCodes.NOVMFREEZE;
+                    PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
+                    warningcode = WarningCodes.NOVMFREEZE;
                 }
                 else
                 {
@@ -53,7 +53,7 @@ namespace RalraVel
                 }
             }
 
-            PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.CREATEVMSNAPSHOT, 1, null, null);
+            PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.CREATEVMSNAPSHOT, 1, null, null);
             // The snapshot is attempted even when freeze or suspend failed; that failure only
             // becomes a warning.
             string snaptask = apiClient.MakeSnaphot(node, vmid, snapShotName, false, ticket);
@@ -65,7 +65,7 @@ namespace RalraVel
             }
             if (bOk == true)
             {
-                PipeManager.SendOperationStatus(Operation.CREATESNAP, node, vmid, null, (int)InfoStatusCodes.CREATEVMSNAPSHOT, 100, null, null);
+                PipeManager.SendOperationStatus(Operation.CREATESNAP, node, vmid, null, InfoStatusCodes.CREATEVMSNAPSHOT, 100, null, null);
             }
             else
             {
@@ -75,12 +75,12 @@ namespace RalraVel
             // or suspended by this method.
             if(freezeok == true)
             {
-                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.THAW, null, null, null);
+                PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.THAW, null, null, null);
                 GlobalFuntions.WriteLog("Send FreezeThaw CMD");
                 bool resthaw = sshclient.SendFrezeThawCMD(vmid);
                 if (resthaw == false)
                 {
-                    warningcode = (int)WarningCodes.NOVMUNFREEZE;
+                    warningcode = WarningCodes.NOVMUNFREEZE;
                 }
             }
             if (suspendsuccess == true)
@@ -89,8 +89,8 @@ namespace RalraVel
                 bool resfreeze = sshclient.SendSuspendResume(vmid, true);
                 if (resfreeze == false)
                 {
-                    PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, (int)InfoStatusCodes.FREEZE, null, null, null);
-                    warningcode = (int)WarningCodes.NOVMFREEZE;
+                    PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
+                    warningcode = WarningCodes.NOVMFREEZE;
                 }
             }
             return snapShotName;
@@ -103,11 +103,11 @@ namespace RalraVel
         {
             bool bOk = false;
             string statvirtualmachine = apiClient.RemoveSnapshot(node, vm, snapName, ticket);
-            PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, (int)InfoStatusCodes.REMOVESNAPSHOT, 1, null, null);
+            PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, InfoStatusCodes.REMOVESNAPSHOT, 1, null, null);
             string ExitStatus = "";
             if (statvirtualmachine != null && apiClient.WaitForTaskCompletion(Operation.REMOVESNAP, statvirtualmachine, node, ticket, ref ExitStatus))
             {
-                PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, (int)InfoStatusCodes.REMOVESNAPSHOT, 100, null, null);
+                PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, InfoStatusCodes.REMOVESNAPSHOT, 100, null, null);
                 bOk = true;
             }
             return bOk;
@@ -157,7 +157,7 @@ namespace RalraVel
             }
             catch (Exception ex)
             {
-                GlobalFuntions.WriteError(((int)(ErrorCodes.OPFAILED)).ToString(), "Get virtual machine status failed EX: " + ex.Message);
+                GlobalFuntions.WriteError(ErrorCodes.OPFAILED.ToString(), "Get virtual machine status failed EX: " + ex.Message);
             }
             return ret;
         }
@@ -379,7 +379,7 @@ namespace RalraVel
                             {
                                 if (!apiClient.WaitForTaskCompletion(Operation.CREATEVM, json2, Node, ticket, ref ExitStatus))
                                 {
-                                    int Errorcode = (int)ErrorCodes.CREATEVM;
+                                    int Errorcode = ErrorCodes.CREATEVM;
                                     GlobalFuntions.WriteError(Errorcode.ToString(), "Error : " + ExitStatus);
                                     RestorePveID = 0;
                                 }
@@ -393,14 +393,14 @@ namespace RalraVel
                 }
                 else
                 {
-                    int Errorcode = (int)ErrorCodes.CREATEVM;
+                    int Errorcode = ErrorCodes.CREATEVM;
                     GlobalFuntions.WriteError(Errorcode.ToString(), "Restore path void");
                     RestorePveID = 0;
                 }
             }
             catch (Exception ex)
             {
-                int Errorcode = (int)ErrorCodes.CREATEVM;
+                int Errorcode = ErrorCodes.CREATEVM;
                 GlobalFuntions.WriteError(Errorcode.ToString(), "Create virtual machine failed EX: " + ex.Message);
                 RestorePveID = 0;
             }
