@@ -38,7 +38,7 @@ namespace RalraVel
             }
             catch (Exception e)
             {
-                ErrCode = 22; //Error writing to destination
+                ErrCode = ErrorCodes.WRITEDESTPAHT;
                 GlobalFuntions.WriteError(ErrCode.ToString(), "Error writing test file " + pathTofile + " :" + e.Message);
             }
 

@@ -95,7 +95,7 @@ namespace RalraVel
                 }
                 catch (System.Security.SecurityException ex)
                 {
-                    ErrorCode = 21; //Network login error
+                    ErrorCode = ErrorCodes.NETWORKAUTH;
                     GlobalFuntions.WriteError(ErrorCode.ToString(), "Error in impersonation of user " + impUserName + ": " + ex.Message);
                 }
             }
@@ -114,7 +114,7 @@ namespace RalraVel
                 int nResult = WNetAddConnection2(myNetResource, networkPassword, networkUserName, 0);
                 if (nResult != 0)
                 {
-                    ErrorCode = 21; //Network login error
+                    ErrorCode = ErrorCodes.NETWORKAUTH;
                     GlobalFuntions.WriteError(ErrorCode.ToString(), "Error in network authentication to " + myNetResource.lpRemoteName+ ": " + nResult.ToString());
                 }
                 else

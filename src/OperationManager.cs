@@ -145,7 +145,7 @@ namespace RalraVel
             // optional.
             if (host != null && port != null && username != null && password != null)
             {
-                PipeManager.SendOperationStatus(Operation.DoLogin, null, null, null, 0);
+                PipeManager.SendOperationStatus(Operation.DoLogin, null, null, null, InfoStatusCodes.TRYLOGIN);
 
                 GlobalFuntions.WriteLog("Try to login with host " + host);
 
@@ -159,7 +159,7 @@ namespace RalraVel
                 {
                     isLogged = true;
 
-                    PipeManager.SendOperationStatus(Operation.DoLogin, null, null, null, 1);
+                    PipeManager.SendOperationStatus(Operation.DoLogin, null, null, null, InfoStatusCodes.LOGINOK);
 
                     GlobalFuntions.WriteLog("Successfully logged in to the host " + host);
 
@@ -224,7 +224,7 @@ namespace RalraVel
             jsonData.StartObject();
             jsonData.PutName("data");
             jsonData.StartObject();
-            jsonData.PutProperty("version", version, 2);
+            jsonData.PutProperty("version", version, (int)TXJSONTypes.sjtString);
             jsonData.EndObject();
             jsonData.EndObject();
 
@@ -240,7 +240,7 @@ namespace RalraVel
         {
             String returnStr = null;
 
-            PipeManager.SendOperationStatus(Operation.GETVerHost, null, null, null, 3);
+            PipeManager.SendOperationStatus(Operation.GETVerHost, null, null, null, InfoStatusCodes.TRYGETVERSION);
 
             GlobalFuntions.WriteLog("Try to get host version");
 
@@ -279,7 +279,7 @@ namespace RalraVel
 
             GlobalFuntions.WriteLog("Try to get host node list ");
 
-            PipeManager.SendOperationStatus(Operation.GETLSNode, null, null, null, 4);
+            PipeManager.SendOperationStatus(Operation.GETLSNode, null, null, null, InfoStatusCodes.TRYGETHOSTNODES);
 
             if (ticket != null && apiClient != null)
             {
@@ -338,7 +338,7 @@ namespace RalraVel
 
                 if (nodename != null)
                 {
-                    PipeManager.SendOperationStatus(Operation.GETLSNode, nodename, null, null, 5);
+                    PipeManager.SendOperationStatus(Operation.GETLSNode, nodename, null, null, InfoStatusCodes.TRYGETNODEVMS);
 
                     GlobalFuntions.WriteLog("Try to get VMs list for node " + nodename);
                     String vmListNode = apiClient.GetVMList(nodename, ticket);
@@ -395,7 +395,7 @@ namespace RalraVel
 
                                                     for (int j = 0; j < jsonVM.XChildren.Count; j++)
                                                     {
-                                                        json2.PutProperty(jsonVM.XChildren[j].Name, jsonVM.XChildren[j].XText, 2);
+                                                        json2.PutProperty(jsonVM.XChildren[j].Name, jsonVM.XChildren[j].XText, (int)TXJSONTypes.sjtString);
                                                     }
 
                                                     JSON conf = JSONManager.ParseJSONFromString(vmConfig);
@@ -411,10 +411,10 @@ namespace RalraVel
 
                                                         if (conf.TryXPath("$.data"))
                                                         {
-                                                            json2.PutProperty("node", nodename, 2);
+                                                            json2.PutProperty("node", nodename, (int)TXJSONTypes.sjtString);
                                                             for (int j = 0; j < conf.XChildren.Count; j++)
                                                             {
-                                                                json2.PutProperty(conf.XChildren[j].Name, conf.XChildren[j].XText, 2);
+                                                                json2.PutProperty(conf.XChildren[j].Name, conf.XChildren[j].XText, (int)TXJSONTypes.sjtString);
                                                             }
                                                         }
                                                         json2.EndObject();
@@ -454,12 +454,12 @@ namespace RalraVel
                                                                         if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                         {
                                                                             json2.StartObject();
-                                                                            json2.PutProperty("disktype", "TMPSTATE", 2);
-                                                                            json2.PutProperty("info", tmpStr, 2);
+                                                                            json2.PutProperty("disktype", "TMPSTATE", (int)TXJSONTypes.sjtString);
+                                                                            json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
 
                                                                             for (int j = 0; j < diskJson.XChildren.Count; j++)
                                                                             {
-                                                                                json2.PutProperty(diskJson.XChildren[j].Name, diskJson.XChildren[j].XText, 2);
+                                                                                json2.PutProperty(diskJson.XChildren[j].Name, diskJson.XChildren[j].XText, (int)TXJSONTypes.sjtString);
                                                                             }
 
                                                                             json2.EndObject();
@@ -491,12 +491,12 @@ namespace RalraVel
                                                                         if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                         {
                                                                             json2.StartObject();
-                                                                            json2.PutProperty("disktype", "EFIDISK", 2);
-                                                                            json2.PutProperty("info", tmpStr, 2);
+                                                                            json2.PutProperty("disktype", "EFIDISK", (int)TXJSONTypes.sjtString);
+                                                                            json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
 
                                                                             for (int j = 0; j < diskJson.XChildren.Count; j++)
                                                                             {
-                                                                                json2.PutProperty(diskJson.XChildren[j].Name, diskJson.XChildren[j].XText, 2);
+                                                                                json2.PutProperty(diskJson.XChildren[j].Name, diskJson.XChildren[j].XText, (int)TXJSONTypes.sjtString);
                                                                             }
 
                                                                             json2.EndObject();
@@ -530,12 +530,12 @@ namespace RalraVel
                                                                             if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                             {
                                                                                 json2.StartObject();
-                                                                                json2.PutProperty("disktype", "VIRTIO", 2);
-                                                                                json2.PutProperty("info", tmpStr, 2);
+                                                                                json2.PutProperty("disktype", "VIRTIO", (int)TXJSONTypes.sjtString);
+                                                                                json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
 
                                                                                 for (int k = 0; k < diskJson.XChildren.Count; k++)
                                                                                 {
-                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, 2);
+                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, (int)TXJSONTypes.sjtString);
                                                                                 }
 
                                                                                 json2.EndObject();
@@ -570,12 +570,12 @@ namespace RalraVel
                                                                             if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                             {
                                                                                 json2.StartObject();
-                                                                                json2.PutProperty("disktype", "IDE", 2);
-                                                                                json2.PutProperty("info", tmpStr, 2);
+                                                                                json2.PutProperty("disktype", "IDE", (int)TXJSONTypes.sjtString);
+                                                                                json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
 
                                                                                 for (int k = 0; k < diskJson.XChildren.Count; k++)
                                                                                 {
-                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, 2);
+                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, (int)TXJSONTypes.sjtString);
                                                                                 }
 
                                                                                 json2.EndObject();
@@ -610,11 +610,11 @@ namespace RalraVel
                                                                             if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                             {
                                                                                 json2.StartObject();
-                                                                                json2.PutProperty("disktype", "SATA", 2);
-                                                                                json2.PutProperty("info", tmpStr, 2);
+                                                                                json2.PutProperty("disktype", "SATA", (int)TXJSONTypes.sjtString);
+                                                                                json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
                                                                                 for (int k = 0; k < diskJson.XChildren.Count; k++)
                                                                                 {
-                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, 2);
+                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, (int)TXJSONTypes.sjtString);
                                                                                 }
 
                                                                                 json2.EndObject();
@@ -649,12 +649,12 @@ namespace RalraVel
                                                                             if (diskJson != null && diskJson.TryXPath("$.data"))
                                                                             {
                                                                                 json2.StartObject();
-                                                                                json2.PutProperty("disktype", "SCSI", 2);
-                                                                                json2.PutProperty("info", tmpStr, 2);
+                                                                                json2.PutProperty("disktype", "SCSI", (int)TXJSONTypes.sjtString);
+                                                                                json2.PutProperty("info", tmpStr, (int)TXJSONTypes.sjtString);
 
                                                                                 for (int k = 0; k < diskJson.XChildren.Count; k++)
                                                                                 {
-                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, 2);
+                                                                                    json2.PutProperty(diskJson.XChildren[k].Name, diskJson.XChildren[k].XText, (int)TXJSONTypes.sjtString);
                                                                                 }
 
                                                                                 json2.EndObject();
@@ -709,7 +709,7 @@ namespace RalraVel
                                     jsonOut.StartObject();
                                     jsonOut.PutName("data");
                                     jsonOut.StartObject();
-                                    jsonOut.PutProperty("END", "1", 2);
+                                    jsonOut.PutProperty("END", "1", (int)TXJSONTypes.sjtString);
                                     jsonOut.EndObject();
                                     jsonOut.EndObject();
 
@@ -840,7 +840,7 @@ namespace RalraVel
                     // Type must be non-empty and maxCopies at least 0. Zero is accepted.
                     if (path != null && vmid != null && nodename != null && type != "" && maxCopies > -1)
                     {
-                        PipeManager.SendOperationStatus(Operation.BKVM, nodename, vmid, null, 6);
+                        PipeManager.SendOperationStatus(Operation.BKVM, nodename, vmid, null, InfoStatusCodes.TRYBACKUPVM);
 
                         GlobalFuntions.WriteLog("Try to backup "+nodename+"/"+vmid+" [" +type+"/"+maxCopies+ "]");
 

@@ -48,12 +48,12 @@ namespace RalraVel
                 {
                     if (!Path.Exists(_RestoreRootPath))
                     {
-                        ErrorCode = 20; //Directory doesn't exist
+                        ErrorCode = ErrorCodes.SOURCEPATH; //Directory doesn't exist
                     }
                 }
             }else
             {
-                ErrorCode = 20; //Directory doesn't exist
+                ErrorCode = ErrorCodes.SOURCEPATH; //Directory doesn't exist
             }
 
             return ErrorCode == 0;

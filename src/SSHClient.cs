@@ -114,7 +114,7 @@ namespace RalraVel
                                            // sent.
                                            if (TimeToSendProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
                                            {
-                                               string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, 23, percent, BytesWritten, totalBytes);
+                                               string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, InfoStatusCodes.DOWNLOADINGDISK, percent, BytesWritten, totalBytes);
                                                if (jsonResponse != null)
                                                {
                                                    PipeManager.SendLineToClient(jsonResponse);
@@ -194,7 +194,7 @@ namespace RalraVel
                                     if ((DateTime.Now - timeSendProgress).TotalMilliseconds > 1000)
                                     {
                                         timeSendProgress = DateTime.Now;
-                                        string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, 23, percent, downloadedBytes, totalBytes);
+                                        string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, InfoStatusCodes.DOWNLOADINGDISK, percent, downloadedBytes, totalBytes);
                                         if (jsonResponse != null)
                                         {
                                             PipeManager.SendLineToClient(jsonResponse);
@@ -292,7 +292,7 @@ namespace RalraVel
                                 if (timerSendProgress.ElapsedMilliseconds > 1000)
                                 {
                                     double percent = ((double)ByteDownloaded * 100) / totalBytes;
-                                    string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, 23, percent, ByteDownloaded, totalBytes);
+                                    string jsonResponse = JSONManager.PrepareToSendProgress(Operation.BKVM, node, vmid, disk.path, InfoStatusCodes.DOWNLOADINGDISK, percent, ByteDownloaded, totalBytes);
                                     if (jsonResponse != null)
                                     {
                                         PipeManager.SendLineToClient(jsonResponse);
@@ -377,7 +377,7 @@ namespace RalraVel
                             {
                                 time = DateTime.Now;
                                 currentSecond = time.Second;
-                                PipeManager.SendOperationStatus(Operation.BKVM, node, vm, disk.path, 23, percentToSend, totalBytesDownloaded, disk.size);
+                                PipeManager.SendOperationStatus(Operation.BKVM, node, vm, disk.path, InfoStatusCodes.DOWNLOADINGDISK, percentToSend, totalBytesDownloaded, disk.size);
                             }
                         }
                         ByteDownloaded = totalBytesDownloaded;
@@ -445,7 +445,7 @@ namespace RalraVel
                                         if (timerProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
                                         {
                                             timerProgress.Reset();
-                                            string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, 24, percent, uploadedBytes, totalBytes);
+                                            string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, InfoStatusCodes.UPLOADINGDISK, percent, uploadedBytes, totalBytes);
                                             if (jsonResponse != null)
                                             {
                                                 PipeManager.SendLineToClient(jsonResponse);
@@ -553,7 +553,7 @@ namespace RalraVel
                                             if (timerSendProgress.ElapsedMilliseconds > 1000)
                                             {
                                                 double percent = ((double)uploadedBytes * 100) / totalBytesToUpload;
-                                                string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, 24, percent, uploadedBytes, totalBytesToUpload);
+                                                string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, InfoStatusCodes.UPLOADINGDISK, percent, uploadedBytes, totalBytesToUpload);
                                                 if (jsonResponse != null)
                                                 {
                                                     PipeManager.SendLineToClient(jsonResponse);
@@ -628,7 +628,7 @@ namespace RalraVel
 
                                         if (timerProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
                                         {
-                                            string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, 24, percent, uploadedBytes, totalBytesToUpload);
+                                            string jsonResponse = JSONManager.PrepareToSendProgress(Operation.REVM, node, vmid.ToString(), remotePath, InfoStatusCodes.UPLOADINGDISK, percent, uploadedBytes, totalBytesToUpload);
                                             if (jsonResponse != null)
                                             {
                                                 PipeManager.SendLineToClient(jsonResponse);
@@ -734,7 +734,7 @@ namespace RalraVel
                                 if (timerProgress.ElapsedMilliseconds > 1000 || percent == 100.00)
                                 {
                                     string jsonResponse = JSONManager.PrepareToSendProgress(
-                                        Operation.REVM, node, vmid.ToString(), remoteTempPath, 26, percent, copiedBytes, rawFileSizeBytes);
+                                        Operation.REVM, node, vmid.ToString(), remoteTempPath, InfoStatusCodes.UPLOADINGRAW, percent, copiedBytes, rawFileSizeBytes);
                                     if (jsonResponse != null)
                                     {
                                         PipeManager.SendLineToClient(jsonResponse);
