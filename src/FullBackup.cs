@@ -68,10 +68,10 @@ internal class FullBackup
 
             if (vmdisks != null)
             {
-                bool lisIS_LCVM = false;
+                bool agentInstalled = false;
                 // The name that comes back is replaced by the id on the next line. Only the OS
-                // type and the LC flag are used from this call.
-                string OsType = VirtualMacineOperations.GetVirtualMachineTypeOS(vmConfig, ref vmName, ref lisIS_LCVM);
+                // type and the agent flag are used from this call.
+                string OsType = VirtualMacineOperations.GetVirtualMachineTypeOS(vmConfig, ref vmName, ref agentInstalled);
                 vmName = this._Vmid.ToString();
                 GlobalFuntions.WriteStatusInfo("BackupType", "FULL");
                 GlobalFuntions.WriteStatusInfo("VMName", vmName);
@@ -107,7 +107,7 @@ internal class FullBackup
                             GlobalFuntions.WriteLog("Creating virtual machine snapshot ");
                             PipeManager.SendOperationStatus(Operation.BKVM, this._Node, this._Vmid, status: InfoStatusCodes.CREATEVMSNAPSHOT);
                             int warning=-1;
-                            lSnaphostName = VirtualMacineOperations.MakeSnapShot(this._Node, this._Vmid, OsType, lisIS_LCVM, this._apiClient, this._sshClient, this._ticket,ref warning);
+                            lSnaphostName = VirtualMacineOperations.MakeSnapShot(this._Node, this._Vmid, OsType, agentInstalled, this._apiClient, this._sshClient, this._ticket,ref warning);
                             if (warning>-1)
                             {
                                 AddWarning(warning);
@@ -261,10 +261,10 @@ internal class FullBackup
         // is rolled back and the partial files remain.
         if (!lOperationTerminated && this._disasterCopyPath != "")
         {
-            DirectoryInfo discasterCopy = new DirectoryInfo(destinationPath);
-            if (discasterCopy.Exists)
+            DirectoryInfo partialBackup = new DirectoryInfo(destinationPath);
+            if (partialBackup.Exists)
             {
-                discasterCopy.Delete(true);
+                partialBackup.Delete(true);
             }
             if (this._disasterCopyPath != null)
             {

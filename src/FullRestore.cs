@@ -68,8 +68,8 @@ public class FullRestore
                 if (responseJSON == null)
                 {
 
-                    string hResponseJSON = "";
-                    int newVMId = VirtualMacineOperations.CreateVirtualMachine(this._Node, this._VmRestoreName,  this._Disks, this._RestoreVMConfiFilePath, ref hResponseJSON, this._apiClient, this._ticket);
+                    string exitStatus = "";
+                    int newVMId = VirtualMacineOperations.CreateVirtualMachine(this._Node, this._VmRestoreName,  this._Disks, this._RestoreVMConfiFilePath, ref exitStatus, this._apiClient, this._ticket);
                     // A value of 0 or less means the machine was not created, and nothing has been
                     // uploaded yet.
                     if (newVMId > 0)
@@ -133,10 +133,10 @@ public class FullRestore
                                     if (hAPIMessage != null)
                                     {
                                         hAPIMessage = hAPIMessage + lConfig;
-                                        if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
+                                        if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref exitStatus, this._apiClient, this._ticket))
                                         {
                                             responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.ADDINGDISK);
-                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + exitStatus);
                                             break;
                                         }
                                     }
@@ -206,10 +206,10 @@ public class FullRestore
                                     if (!islocalLvmrestore)
                                     {
                                         GlobalFuntions.WriteLog("Adding disk " + hAPIMessage + " to " + newVMId.ToString() + " VM");
-                                        if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref hResponseJSON, this._apiClient, this._ticket))
+                                        if (!VirtualMacineOperations.AddDiskToVM(this._Node, newVMId, d.name, hAPIMessage, ref exitStatus, this._apiClient, this._ticket))
                                         {
                                             responseJSON = JSONManager.PrepareErrorToSend(Operation.REVM, ErrorCodes.ADDINGDISK);
-                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + hResponseJSON);
+                                            GlobalFuntions.WriteError(ErrorCodes.ADDINGDISK.ToString(), "Error adding disk to vm:" + exitStatus);
                                             break;
                                         }
                                     }

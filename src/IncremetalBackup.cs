@@ -132,13 +132,13 @@ namespace RalraVel
                                     if (_lsdisk == null || _lsdisk.AsQueryable().Contains(disk.config))
                                     {
                                         long bytesdownloaded = 0;
-                                        double percentuploaded = 0;
+                                        double downloadMilliseconds = 0;
                                         GlobalFuntions.WriteLog("Starting downloading disk");
                                         PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, disk.path, InfoStatusCodes.STARTDOWNLOADDISK, null, null, null);
                                         // DownloadOKDisk is only assigned inside the filter. If no
                                         // disk matches, it stays false and the run ends as an
                                         // incomplete backup.
-                                        DownloadOKDisk = _sshClient.DownloadFile(_Node, _Vmid, disk, Path.Combine(destinationPath, disk.name), ref bytesdownloaded, ref percentuploaded);
+                                        DownloadOKDisk = _sshClient.DownloadFile(_Node, _Vmid, disk, Path.Combine(destinationPath, disk.name), ref bytesdownloaded, ref downloadMilliseconds);
                                         // Abort is checked after each disk, so a disk already
                                         // downloaded still finishes before the loop stops.
                                         RetJson = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);

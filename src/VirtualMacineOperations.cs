@@ -102,10 +102,10 @@ namespace RalraVel
         public static bool RemoveSnapShot(string node, string vm, string snapName, APIClient apiClient, ApiTicket ticket)
         {
             bool bOk = false;
-            string statvirtualmachine = apiClient.RemoveSnapshot(node, vm, snapName, ticket);
+            string removeTask = apiClient.RemoveSnapshot(node, vm, snapName, ticket);
             PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, InfoStatusCodes.REMOVESNAPSHOT, 1, null, null);
             string ExitStatus = "";
-            if (statvirtualmachine != null && apiClient.WaitForTaskCompletion(Operation.REMOVESNAP, statvirtualmachine, node, ticket, ref ExitStatus))
+            if (removeTask != null && apiClient.WaitForTaskCompletion(Operation.REMOVESNAP, removeTask, node, ticket, ref ExitStatus))
             {
                 PipeManager.SendOperationStatus(Operation.BKVM, node, vm, null, InfoStatusCodes.REMOVESNAPSHOT, 100, null, null);
                 bOk = true;
@@ -374,10 +374,10 @@ namespace RalraVel
 
                         if (RestorePveID > 0)
                         {
-                            string json2 = apiClient.CreateVm(ticket, Node, jsonToPost);
-                            if (json2 != null)
+                            string createTask = apiClient.CreateVm(ticket, Node, jsonToPost);
+                            if (createTask != null)
                             {
-                                if (!apiClient.WaitForTaskCompletion(Operation.CREATEVM, json2, Node, ticket, ref ExitStatus))
+                                if (!apiClient.WaitForTaskCompletion(Operation.CREATEVM, createTask, Node, ticket, ref ExitStatus))
                                 {
                                     int Errorcode = ErrorCodes.CREATEVM;
                                     GlobalFuntions.WriteError(Errorcode.ToString(), "Error : " + ExitStatus);
