@@ -34,7 +34,6 @@ internal class BackupManager
         this._DestinationRootPath = DestinationPath;
         this._MaxCopies = MaxCopies;
         this._apiClient = ApiClient;
-        this._ticket = Ticket;
         this._sshClient = SshClient;
         this._backupType = BackupType;
         this._ticket = Ticket;
@@ -95,7 +94,7 @@ internal class BackupManager
                     if ((existingBackupType != "" ) && (existingMaxCopies !="")) {
                         // Int32.Parse throws on a value that is not a number. That lands in the
                         // catch below and is reported as a configuration mismatch.
-                        int emc = Int32.Parse(iniFile.IniReadValue("CONFIG", "MaxCopies",""));
+                        int emc = Int32.Parse(existingMaxCopies);
 
                         // A record file written with a different type or copy limit is never
                         // reused. Rotation only continues when both still match.
@@ -252,8 +251,7 @@ internal class BackupManager
                         {
                             PipeManager.SendOperationStatus(Operation.BKVM, status: InfoStatusCodes.MAKEDESTPATH);
                             GlobalFuntions.WriteLog("Making destination path ");
-                            int tmpError=0;
-                            if (!MakeBackupFiles(out backupPath, out _disasterCopyPath, out BackupConfigFile, out tmpError))
+                            if (!MakeBackupFiles(out backupPath, out _disasterCopyPath, out BackupConfigFile, out int tmpError))
                             {
                                 responseJSON = JSONManager.PrepareErrorToSend(Operation.BKVM, tmpError);
                                 GlobalFuntions.WriteError(tmpError.ToString(), "Failed during backup path and files creation");

@@ -22,7 +22,6 @@ public class DifferentialBackup
     {
         this._DestinationRootPath = DestinationPath;
         this._apiClient = ApiClient;
-        this._ticket = Ticket;
         this._sshClient = SshClient;
         this._ticket = Ticket;
         this._Vmid = VmID;

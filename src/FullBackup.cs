@@ -32,7 +32,6 @@ internal class FullBackup
     {
         this._DestinationRootPath = DestinationPath;
         this._apiClient = ApiClient;
-        this._ticket = Ticket;
         this._sshClient = SshClient;
         this._ticket = Ticket;
         this._Vmid = VmID;
@@ -55,7 +54,7 @@ internal class FullBackup
         _stopwatch.Start();
         String responseJSON = null;
         bool lOperationTerminated = false;
-        string vmName =this._Vmid.ToString();
+        string vmName =this._Vmid;
         PipeManager.SendOperationStatus(Operation.BKVM, this._Node,  this._Vmid, status: InfoStatusCodes.LOADVMCONF);
         GlobalFuntions.WriteLog("Loading virtual machine configuration ");
         string vmConfig = VirtualMacineOperations.GetVirtualMachineConfig(this._Node,this. _Vmid, this. _apiClient, this._ticket);
@@ -72,10 +71,10 @@ internal class FullBackup
                 // The name that comes back is replaced by the id on the next line. Only the OS
                 // type and the agent flag are used from this call.
                 string OsType = VirtualMacineOperations.GetVirtualMachineTypeOS(vmConfig, ref vmName, ref agentInstalled);
-                vmName = this._Vmid.ToString();
+                vmName = this._Vmid;
                 GlobalFuntions.WriteStatusInfo("BackupType", "FULL");
                 GlobalFuntions.WriteStatusInfo("VMName", vmName);
-                GlobalFuntions.WriteStatusInfo("VMID", _Vmid.ToString());
+                GlobalFuntions.WriteStatusInfo("VMID", _Vmid);
                 GlobalFuntions.WriteLog("Virtual Machine has " + OsType);
                 long lBytes = 0;
                 int lFileCopied = 0;
@@ -128,7 +127,7 @@ internal class FullBackup
                             {
                                 // A null filter means every disk is copied. Otherwise only disks
                                 // whose config entry appears in the list are copied.
-                                if (this._lsdisk == null || this._lsdisk.AsQueryable().Contains(d.config))
+                                if (this._lsdisk == null || this._lsdisk.Contains(d.config))
                                 {
                                     long lfileBytes = 0;
                                     double lDownLoadTime = 0;

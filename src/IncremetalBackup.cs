@@ -41,13 +41,9 @@ namespace RalraVel
             _apiClient = ApiClient;
             _ticket = Ticket;
             _sshClient = SshClient;
-            _ticket = Ticket;
             _Vmid = VmID;
             _Node = nodeId;
             _backupCount = BackupCount;
-            // Overwritten below by the constructor argument, so the final value is whatever
-            // DisasterCopyPath holds, including null.
-            _disasterCopyPath = "";
             _BackupConfigFile = BackupConfigFile;
             _stopwatch = new System.Diagnostics.Stopwatch();
             _disasterCopyPath = DisasterCopyPath;
@@ -67,7 +63,7 @@ namespace RalraVel
             bool DownloadOKDisk = false;
             // Stays the id text unless the configuration supplies a name through the ref argument
             // below.
-            string vmName = _Vmid.ToString();
+            string vmName = _Vmid;
             PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.LOADVMCONF, null, null, null);
             GlobalFuntions.WriteLog("Loading virtual machine configuration ");
             string vmconfigfile = VirtualMacineOperations.GetVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket);
@@ -82,7 +78,7 @@ namespace RalraVel
                     string OSType = VirtualMacineOperations.GetVirtualMachineTypeOS(vmconfigfile, ref vmName, ref AgentInstall);
                     GlobalFuntions.WriteStatusInfo("BackupType", "I");
                     GlobalFuntions.WriteStatusInfo("VMName", vmName);
-                    GlobalFuntions.WriteStatusInfo("VMID", _Vmid.ToString());
+                    GlobalFuntions.WriteStatusInfo("VMID", _Vmid);
                     long totalBytesDownloaded = 0;
                     int numDownloadedDisk = 0;
                     string SnapShotName = null;
@@ -93,9 +89,7 @@ namespace RalraVel
                     RetJson = GlobalFuntions.ControlIfAbortedByUser(Operation.BKVM);
                     if (RetJson == null)
                     {
-                        
-                        string cfg = VirtualMacineOperations.SaveVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket, destinationPath);
-                        if (cfg == null)
+                        if (VirtualMacineOperations.SaveVirtualMachineConfig(_Node, _Vmid, _apiClient, _ticket, destinationPath) == null)
                         {
                             RetJson = JSONManager.PrepareErrorToSend(Operation.BKVM, ErrorCodes.DOWNVMCONF);
                             GlobalFuntions.WriteError(ErrorCodes.DOWNVMCONF.ToString(), "Error during the download virtual machine configuration file");
@@ -129,7 +123,7 @@ namespace RalraVel
                                 {
                                     // A null disk list means all disks. Otherwise a disk is taken
                                     // only when its config text matches an entry exactly.
-                                    if (_lsdisk == null || _lsdisk.AsQueryable().Contains(disk.config))
+                                    if (_lsdisk == null || _lsdisk.Contains(disk.config))
                                     {
                                         long bytesdownloaded = 0;
                                         double downloadMilliseconds = 0;
@@ -179,8 +173,7 @@ namespace RalraVel
                                 {
                                     GlobalFuntions.WriteLog("Removing snapshot");
                                     PipeManager.SendOperationStatus(Operation.BKVM, _Node, _Vmid, null, InfoStatusCodes.REMOVESNAPSHOT, null, null, null);
-                                    bool RetRemoveSnap = VirtualMacineOperations.RemoveSnapShot(_Node, _Vmid, SnapShotName, _apiClient, _ticket);
-                                    if (!RetRemoveSnap)
+                                    if (!VirtualMacineOperations.RemoveSnapShot(_Node, _Vmid, SnapShotName, _apiClient, _ticket))
                                     {
                                         AddWarning(WarningCodes.SNAPSHOTNOTREMOVED);
                                         GlobalFuntions.WriteWarning("Error during the removal of the snapshot. Backup not compromised");

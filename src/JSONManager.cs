@@ -337,8 +337,7 @@ namespace RalraVel
 				if(progress != null)
 				{
 					// The "0" format rounds to a whole number, so 42.6 is sent as "43".
-					float value = (float)progress.Value;
-					oJSON.PutProperty("progress", value.ToString("0"), (int)JSONQuoteTypes.jqtNone);
+					oJSON.PutProperty("progress", ((float)progress.Value).ToString("0"), (int)JSONQuoteTypes.jqtNone);
 				}
 				// Sent under the key "bytesended"; the client matches this spelling.
 				if(ByteSended != null)

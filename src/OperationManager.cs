@@ -62,14 +62,14 @@ namespace RalraVel
         {
             String returnStr = null;
 
-            var host = (String)null;
-            var port = (String)null;
+            String host = null;
+            String port = null;
 
-            var username = (String)null;
-            var password = (String)null;
-            var sshUsername = (String)null;
-            var sshPassword = (String)null;
-            var sshPort = (String)null;
+            String username = null;
+            String password = null;
+            String sshUsername = null;
+            String sshPassword = null;
+            String sshPort = null;
 
             if (json.TryXPath("$.host"))
             {

@@ -27,8 +27,7 @@ namespace RalraVel
             {
                 GlobalFuntions.WriteLog("Send Freeze CMD");
                 PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
-                bool resfreeze = sshclient.SendFreezeCMD(vmid);
-                if (resfreeze == false)
+                if (!sshclient.SendFreezeCMD(vmid))
                 {
                     warningcode = WarningCodes.NOVMFREEZE;
                 }
@@ -41,8 +40,7 @@ namespace RalraVel
             {
                 PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
                 GlobalFuntions.WriteLog("Suspend Virtual Machine");
-                bool resfreeze = sshclient.SendSuspendResume(vmid, false);
-                if (resfreeze == false)
+                if (!sshclient.SendSuspendResume(vmid, false))
                 {
                     PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
                     warningcode = WarningCodes.NOVMFREEZE;
@@ -77,8 +75,7 @@ namespace RalraVel
             {
                 PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.THAW, null, null, null);
                 GlobalFuntions.WriteLog("Send FreezeThaw CMD");
-                bool resthaw = sshclient.SendFrezeThawCMD(vmid);
-                if (resthaw == false)
+                if (!sshclient.SendFrezeThawCMD(vmid))
                 {
                     warningcode = WarningCodes.NOVMUNFREEZE;
                 }
@@ -86,8 +83,7 @@ namespace RalraVel
             if (suspendsuccess == true)
             {
                 GlobalFuntions.WriteLog("Resume Virtual Machine");
-                bool resfreeze = sshclient.SendSuspendResume(vmid, true);
-                if (resfreeze == false)
+                if (!sshclient.SendSuspendResume(vmid, true))
                 {
                     PipeManager.SendOperationStatus(Operation.BKVM, node, vmid, null, InfoStatusCodes.FREEZE, null, null, null);
                     warningcode = WarningCodes.NOVMFREEZE;
@@ -379,8 +375,7 @@ namespace RalraVel
                             {
                                 if (!apiClient.WaitForTaskCompletion(Operation.CREATEVM, createTask, Node, ticket, ref ExitStatus))
                                 {
-                                    int Errorcode = ErrorCodes.CREATEVM;
-                                    GlobalFuntions.WriteError(Errorcode.ToString(), "Error : " + ExitStatus);
+                                    GlobalFuntions.WriteError(ErrorCodes.CREATEVM.ToString(), "Error : " + ExitStatus);
                                     RestorePveID = 0;
                                 }
                             }
@@ -393,15 +388,13 @@ namespace RalraVel
                 }
                 else
                 {
-                    int Errorcode = ErrorCodes.CREATEVM;
-                    GlobalFuntions.WriteError(Errorcode.ToString(), "Restore path void");
+                    GlobalFuntions.WriteError(ErrorCodes.CREATEVM.ToString(), "Restore path void");
                     RestorePveID = 0;
                 }
             }
             catch (Exception ex)
             {
-                int Errorcode = ErrorCodes.CREATEVM;
-                GlobalFuntions.WriteError(Errorcode.ToString(), "Create virtual machine failed EX: " + ex.Message);
+                GlobalFuntions.WriteError(ErrorCodes.CREATEVM.ToString(), "Create virtual machine failed EX: " + ex.Message);
                 RestorePveID = 0;
             }
             return RestorePveID;
