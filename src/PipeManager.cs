@@ -22,7 +22,6 @@ namespace RalraVel
                 {
                     Console.WriteLine($"Pipe created with name: {GlobalVars.Pipe.PipeName}");
                 }
-                operationManager = new OperationManager();
             }
         }
 
